@@ -1,0 +1,571 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Zalnovel.Ai;
+using Zalnovel.Core;
+using Zalnovel.Diagnostics;
+using Zalnovel.Model;
+using Zalnovel.Parsing;
+using Zalnovel.Platform;
+
+namespace Zalnovel.Tools.HCL {
+    public partial class Program {
+        static string FMachineName;
+        static RegisterDistributor FDistributor;
+        static bool FUseRegisters;
+        static string FToolchainRoot;
+
+        static void RunOnAllHandlers(MetaTextLine handlers, Action<MetaTextLine> f) {
+            foreach (var key in handlers.Nodes) {
+                if (key.Key == "<root>") {
+                    continue;
+                }
+                key.InvokeOnNodes(f);
+            }
+        }
+
+        static int RunOnAllHandlers(MetaTextLine handlers, string title, Func<MetaTextLine, bool> predicate, Func<MetaTextLine, int> transformator) {
+            var list = new List<MetaTextLine>();
+            foreach (var key in handlers.Nodes) {
+                if (key.Key == "<root>") {
+                    continue;
+                }
+                foreach (var machine in key.Nodes) {
+                    if (predicate(machine)) {
+                        Console.WriteLine("[AI] {0} : {1}", title, machine.Key);
+                        list.Add(machine);
+                    }
+                }
+            }
+            var n = 0;
+            foreach (var machine in list) {
+                n += transformator(machine);
+            }
+            return n;
+        }
+
+        static void Convert(string root, string output, string obj, bool bSmallOptimization, bool bGenerateAsm) {
+            foreach (var file in Directory.GetFiles(root, "*.utx")) {
+                try {
+                    LongFile.Copy(file, obj + Path.DirectorySeparatorChar + Path.GetFileName(file), true);
+                }
+                catch (IOException e) {
+                    Console.WriteLine("[FATAL] " + e);
+                    Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
+                    Thread.Sleep(1000);
+                    LongFile.Copy(file, obj + Path.DirectorySeparatorChar + Path.GetFileName(file));
+                }
+            }
+            var handlers = MetaTextParser.ParseFile(root + Path.DirectorySeparatorChar + "handlers.utx", null);
+            if (handlers == null) {
+                return;
+            }
+            var machineName = Path.GetFileName(root);
+            Console.WriteLine($"[HCL] Machine {machineName}");
+            HNextGenerator.Platform = new TargetPlatform();
+            HNextGenerator.Platform.Detect(root, machineName);
+            var references = root + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." +
+                Path.DirectorySeparatorChar + "references";
+            if (!bGenerateAsm) {
+                var bGeneratePafCode = handlers.QueryNode(machineName) ?? (handlers.Nodes.Count > 1 ? handlers.Nodes[1] : null);
+                if (bGeneratePafCode != null && bGeneratePafCode.KeyValue == "1") {
+                    bGenerateAsm = true;
+                }
+            }
+            FDistributor = new RegisterDistributor(bGenerateAsm ? 1 : 0);
+            if (bGenerateAsm) {
+                CompileHNextCode(root, obj, machineName, references);
+            }
+            LoadGlobalVariables(root);
+            FixMultilineLambdaSelector(handlers);
+            ExpandTryExcept(root, handlers);
+            LoadDsl(root);
+            while (FChanged) {
+                FChanged = false;
+                handlers.InvokeOnNodes(RemoveRaise);
+                ExpandDslTemplates(handlers);
+                FixParents(handlers);
+                ExpandSetTo(handlers);
+                FixParents(handlers);
+                ExpandCall(root, handlers);
+                FixParents(handlers);
+            }
+            ExpandSetTo(handlers);
+            FixParents(handlers);
+            ExpandCall(root, handlers);
+            FixParents(handlers);
+            ExpandAnswer(handlers);
+            Console.WriteLine("[AI] Применение правил трансформации");
+            var n = FTransformator.Fire(handlers);
+            Console.WriteLine("[AI] Сработало правил: {0}", n);
+            FixParents(handlers);
+            ProcessMetaVariables(handlers, machineName);
+            FMachineName = machineName;
+            ProcessInterpolatedStrings(handlers);
+            FCounter = 0;
+            ExpandOn(handlers);
+            FixParents(handlers);
+            ExpandAsync(handlers);
+            FixParents(handlers);
+            ExpandAwait(handlers);
+            FixParents(handlers);
+            UpdateStartSection(handlers);
+            ExpandSetTo(handlers);
+            FixParents(handlers);
+            TryMinimizeSetSections(handlers);
+            FixParents(handlers);
+            RemoveRedundandCalculations(handlers);
+            FixParents(handlers);
+            UpdateStepNumbers(handlers);
+            ExpandSetTo(handlers);
+            CollapseSend(handlers);
+            MinimizeCalculations(handlers);
+            FixParents(handlers);
+            UpdateLambdas(handlers);
+            FixParents(handlers);
+            ExpandStoreSections(handlers);
+            FixParents(handlers);
+            OptimizeEventUsage(handlers);
+            RemoveEventVariable(handlers);
+            FixParents(handlers);
+            MinimizeSetSections(handlers);
+            FixParents(handlers);
+            RemoveUnusedLocalVariables(handlers);
+            FixParents(handlers);
+            EvaluateStaticLambdas(handlers);
+            FixParents(handlers);
+            FixLength(handlers);
+            foreach (var key in handlers.Nodes) {
+                if (key.Key == "<root>") {
+                    continue;
+                }
+                foreach (var node in key.Nodes) {
+                    SimplifyActivatorUsage(node);
+                    SimplifyActivatorUsageInSendRaise(node);
+                    if (node.KeyValue == "1" || string.IsNullOrEmpty(node.KeyValue)) {
+                        ExpandStore(node);
+                    }
+                }
+            }
+            FixParents(handlers);
+            MetaTextLine main = null;
+            foreach (var key in handlers.Nodes) {
+                if (key.Key == "<root>") {
+                    continue;
+                }
+                FUseRegisters = false;
+                main = key;
+                FVariables.Clear();
+                foreach (var node in key.Nodes) {
+                    FHandlers.Add(node.Key, node);
+                    FCounter = 0;
+                    RefreshLocalVariableNames(node, UpdateVariable);
+                    node.KeyValue = "1";
+                }
+                foreach (var node in key.Nodes) {
+                    FVariables.Clear();
+                    FCounter = 0;
+                    RefreshLocalVariableNames(node, UpdateVariable);
+                }
+                FUseRegisters = true;
+                FixParents(handlers);
+                FGlobalVariables.Remove("Self");
+                FGlobalVariables.Remove("<$StateTimeOut>");
+                FGlobalVariablesUsage.Remove("<$StateTimeOut>");
+                key.InvokeOnNodes(CountGlobalVariables);
+                FVariables.Clear();
+                if (!bSmallOptimization) {
+                    var ls = FGlobalVariablesUsage.ToList();
+                    ls.Sort((firstPair, nextPair) => firstPair.Value.CompareTo(nextPair.Value));
+                    while (ls.Count > FDistributor.MaxAvailable) {
+                        ls.RemoveAt(0);
+                    }
+                    foreach (var x in ls) {
+                        FDistributor.Assign(x.Key);
+                    }
+                    FDistributor.Export(FVariables);
+                } else {
+                    FDistributor.Export(FVariables);
+                }
+                FVariables.Remove("<$StateTimeOut>");
+                FVariables.Remove("$StateTimeOut");
+                FVariables.Add("<$StateTimeOut>", "$%");
+                FVariables.Add("$StateTimeOut", "$%");
+                FUsedRegisters = FDistributor.MaxUsedRegister;
+                FMaxUsedRegister = Math.Max(FMaxUsedRegister, FDistributor.MaxUsedRegister);
+                key.InvokeOnNodes(OptimizeGlobalVariables);
+                RewriteModuleUtx(root, obj, FindGoal(root));
+            }
+            if (bGenerateAsm) {
+                Console.WriteLine("[HCL] Подготовка к генерации кода");
+                RunOnAllHandlers(handlers, MarkActivators);
+            }
+            var cfgFile = root + Path.DirectorySeparatorChar + machineName + ".utx";
+            if (File.Exists(cfgFile)) {
+                var machineCfg = MetaTextParser.ParseFile(cfgFile, null);
+                var machine = ValidateHandlersUsage(machineCfg);
+                main?.RemoveNodes(FHandlersToDelete);
+                RemoveActivatorSourceId(handlers);
+                FixParents(handlers);
+                while (RunOptimization(handlers, main, machine, bSmallOptimization) > 0) {
+                    GC.Collect();
+                }
+                main?.RemoveNodes(FHandlersToDelete);
+                if (bGenerateAsm) {
+                    int n2;
+                    do {
+                        n2 =
+                            RunOnAllHandlers(handlers, "Подготовка к преобразованию в байт-код", CanRemoveReceiveSections,
+                                h => RemoveReceive(h, main, machine));
+                        n2 += RunOptimization(handlers, main, machine, bSmallOptimization);
+                        FixParents(machine);
+                        while (RunOptimization(handlers, main, machine, bSmallOptimization) > 0) {
+                            GC.Collect();
+                        }
+                        while (RunHNextOptimization(handlers, main, machine) > 0) {
+                            GC.Collect();
+                        }
+                    } while (n2 > 0);
+                    main?.RemoveNodes(FHandlersToDelete);
+                }
+                foreach (var key in handlers.Nodes) {
+                    if (key.Key == "<root>") {
+                        continue;
+                    }
+                    Console.WriteLine("[AI] Оптимизация обработчиков");
+                    n = FOptimizer.Fire(key.Nodes);
+                    Console.WriteLine("[AI] Сработало правил: {0}", n);
+                    CalculateHandlerTypes(key, machine, bGenerateAsm);
+                }
+                FixParents(machine);
+                MakeHandlersIndex(main);
+                RewriteStateMachine(machine);
+                if (main != null) {
+                    FUseRegisters = true;
+                    FMaxLocalVariableIndex = FDistributor.MaxAvailable;
+                    FVariables.Clear();
+                    FCounter = FUsedRegisters - 1;
+                    var counter = FCounter;
+                    foreach (var handler in main.Nodes) {
+                        if (IsActivatorCode(handler.KeyValue) && IsMonoliteHandler(handler.Key, machine)) {
+                            FVariables.Clear();
+                            FCounter = counter;
+                            RefreshLocalVariableNames(handler, IntroduceRegisters);
+                        } else if (IsTerminalHandler(handler.Key, machine)) {
+                            UpdateLocalVariableNamesInTerminalHandler(handler);
+                        }
+                    }
+                    FCounter = counter;
+                    FVariables.Clear();
+                    FixParents(machine);
+                    FixParents(handlers);
+                    var chains = ConstructHandlerChains(main, machine);
+                    foreach (var chain in chains) {
+                        FCounter = counter;
+                        FVariables.Clear();
+                        foreach (var node in chain) {
+                            var handler = main.QueryNode(node);
+                            if (handler != null) {
+                                if (!IsActivatorCode(handler.KeyValue) || !IsMonoliteHandler(handler.Key, machine)) {
+                                    RefreshLocalVariableNames(handler, IntroduceRegisters);
+                                }
+                            } else {
+                                Console.WriteLine($"[FATAL] Handler corruption {node}");
+                            }
+                        }
+                    }
+                    if (!bGenerateAsm) {
+                        FCounter = 0;
+                        foreach (var handler in main.Nodes) {
+                            RefreshLocalVariableNames(handler, MinimizeVariableNames);
+                        }
+                    }
+                    main.InvokeOnNodes(OptimizeForms);
+                }
+                FixLengthOnRegister(handlers);
+                FixParents(machine);
+                MakeHandlersIndex(main);
+                RewriteStateMachine(machine);
+                if (bGenerateAsm) {
+                    RunOnAllHandlers(handlers, BuildUnifiedStore);
+                    if (FMaxUsedRegister < FDistributor.MaxAvailable) {
+                        FVariables.Clear();
+                        FMaxUsedRegister++;
+                        FVariables.Add("$Z", FDistributor.GetRegister(FMaxUsedRegister));
+                        RunOnAllHandlers(handlers, RenameVariables);
+                    }
+                    var text = $"function HlrUnitLoad\n  pop\t#{FMaxUsedRegister:D2}\n  end\n";
+                    var hNextGenerator = new HNextGenerator();
+                    HNextGenerator.Self = $"#{FMaxUsedRegister:D2}";
+                    HNextGenerator.Activator = $"#{FMaxUsedRegister + 1:D2}";
+                    HNextGenerator.Distributor = FDistributor;
+                    if (FNeedRegisterForActivator) {
+                        FMaxUsedRegister++;
+                    }
+                    var migCodeObjects = new Dictionary<string, string>();
+                    var duplicates = new Dictionary<string, string>();
+                    foreach (var handler in main.Nodes) {
+                        var code = hNextGenerator.ConvertHandler(handler);
+                        if (migCodeObjects.TryGetValue(code, out var code2)) {
+                            duplicates.Add(handler.Key, code2);
+                            continue;
+                        }
+                        var functionHeader = "function " + handler.Key + "\n";
+                        text += functionHeader;
+                        text += code;
+                        migCodeObjects.Add(code, handler.Key);
+                    }
+                    migCodeObjects.Clear();
+                    File.WriteAllText(obj + Path.DirectorySeparatorChar + "handlers.hasm", text);
+                    File.WriteAllText(obj + Path.DirectorySeparatorChar + "messages.hdef", hNextGenerator.GetMessagesSegment(), Encoding.GetEncoding(1251));
+                    GenerateMessagesSegment(obj + Path.DirectorySeparatorChar + "messages.hdef",
+                        obj + Path.DirectorySeparatorChar + "messages.segment");
+                    FAsmFiles.Insert(0, obj + Path.DirectorySeparatorChar + "handlers.hasm");
+                    LongFile.WriteAllBytes(obj + Path.DirectorySeparatorChar + "handlers.htx",
+                        Encoding.GetEncoding(1251).GetBytes(handlers.Serialize("").TrimStart(Array.Empty<char>())));
+                    var text5 = references + Path.DirectorySeparatorChar + "system.def";
+                    if (File.Exists(text5)) {
+                        FAsmFiles.Add(text5);
+                    }
+                    GenerateCodeSegment(FAsmFiles, obj + Path.DirectorySeparatorChar);
+                    FAsmFiles.Clear();
+                    if (HNextGenerator.HasTransformIndex()) {
+                        LongFile.WriteAllText(obj + Path.DirectorySeparatorChar + "transform.index.utx",
+                            HNextGenerator.GetTransformIndex(FMachineName), Encoding.GetEncoding(1251));
+                    }
+                    if (HNextGenerator.HasDfsIndex()) {
+                        LongFile.WriteAllText(obj + Path.DirectorySeparatorChar + "dfs.index.htx", HNextGenerator.GetDfsIndex(FMachineName),
+                            Encoding.GetEncoding(1251));
+                    }
+                    var tree = MetaTextParser.ParseFile(obj + Path.DirectorySeparatorChar + "code.def", Terminator.Instance);
+                    foreach (var handler in main.Nodes) {
+                        if (!duplicates.TryGetValue(handler.Key, out var value)) {
+                            value = handler.Key;
+                        }
+                        var metaTextLine2 = tree.QueryNode(value);
+                        if (metaTextLine2 != null) {
+                            handler.Nodes.Clear();
+                            handler.AddChildren<string>(0.ToString(), metaTextLine2.KeyValue);
+                        }
+                    }
+                    var metaTextLine3 = machine.QueryNode("Options");
+                    metaTextLine3.KeyValue = "1";
+                    metaTextLine3.AddChildren<int>("Registers", FMaxUsedRegister + 1);
+                }
+                var text4 = machineCfg.Serialize("").TrimStart(Array.Empty<char>());
+                LongFile.WriteAllBytes(obj + Path.DirectorySeparatorChar + machineName + ".utx",
+                    Encoding.GetEncoding(1251).GetBytes(text4));
+            }
+            var text2 = handlers.Serialize("").TrimStart(Array.Empty<char>());
+            LongFile.WriteAllBytes(obj + Path.DirectorySeparatorChar + "handlers.utx",
+                Encoding.GetEncoding(1251).GetBytes(text2));
+            if (FHclMappings.NodesCount > 0) {
+                text2 = "<root>: Kernel/DFS/" + machineName + Environment.NewLine +
+                    FHclTransforms.Serialize("").TrimStart(Array.Empty<char>());
+                LongFile.WriteAllBytes(obj + Path.DirectorySeparatorChar + "hcl.dfs.utx", Encoding.GetEncoding(1251).GetBytes(text2));
+            }
+            if (bGenerateAsm) {
+                if (FAsmFiles.Count > 0) {
+                    GenerateCodeSegment(FAsmFiles, obj + Path.DirectorySeparatorChar);
+                    if (File.Exists(obj + Path.DirectorySeparatorChar + "code.def")) {
+                        LongFile.Copy(obj + Path.DirectorySeparatorChar + "code.def",
+                            root + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar +
+                            "include" + Path.DirectorySeparatorChar + "system.def", true);
+                    }
+                }
+                var metaTextLine = MetaTextParser.ParseFile(obj + Path.DirectorySeparatorChar + "module.utx", Terminator.Instance);
+                var metaTextLine4 = metaTextLine.QueryNode(machineName);
+                if (metaTextLine4 != null) {
+                    var metaTextLine5 = metaTextLine4.AddChildren<string>("Segments", "");
+                    var value2 = LoadSegment(obj + Path.DirectorySeparatorChar + "code.segment");
+                    var value3 = LoadSegment(obj + Path.DirectorySeparatorChar + "data.segment");
+                    var value4 = LoadSegment(obj + Path.DirectorySeparatorChar + "messages.segment");
+                    if (!string.IsNullOrEmpty(value2)) {
+                        metaTextLine5.AddChildren<string>("Code", value2);
+                    }
+                    if (!string.IsNullOrEmpty(value3)) {
+                        metaTextLine5.AddChildren<string>("Data", value3);
+                    }
+                    if (!string.IsNullOrEmpty(value4)) {
+                        metaTextLine5.AddChildren<string>("Messages", value4);
+                    }
+                    metaTextLine4.RemoveNode("CodeBase");
+                }
+                var text3 = metaTextLine.Serialize("").TrimStart(Array.Empty<char>());
+                File.WriteAllBytes(obj + Path.DirectorySeparatorChar + "module.utx", Encoding.GetEncoding(1251).GetBytes(text3));
+                CopyLibraryFiles(obj, root + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." +
+                    Path.DirectorySeparatorChar + "include");
+            }
+        }
+
+        static void MakeHandlersIndex(MetaTextLine main) {
+            FHandlers.Clear();
+            foreach (var handler in main.Nodes) {
+                FHandlers.Add(handler.Key, handler);
+            }
+        }
+
+        static void CopyLibraryFiles(string root, string target) {
+            var files = Directory.GetFiles(root, "*.hlib");
+            foreach (var file in files) {
+                try {
+                    LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file), true);
+                }
+                catch (IOException e) {
+                    Console.WriteLine("[FATAL] " + e);
+                    Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
+                    Thread.Sleep(1000);
+                    LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file));
+                }
+            }
+            files = Directory.GetFiles(root, "*.href");
+            foreach (var file in files) {
+                try {
+                    LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file), true);
+                }
+                catch (IOException e) {
+                    Console.WriteLine("[FATAL] " + e);
+                    Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
+                    Thread.Sleep(1000);
+                    LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file));
+                }
+            }
+        }
+
+        static void CompileHNextCode(string root, string obj, string machineName, string references) {
+            var metaTextLine = MetaTextParser.ParseFile(obj + Path.DirectorySeparatorChar + "module.utx", Terminator.Instance);
+            var metaTextLine2 = metaTextLine.QueryNode(machineName);
+            var metaTextLine3 = metaTextLine2?.QueryNode("CodeBase");
+            if (metaTextLine3 == null) {
+                return;
+            }
+            for (var j = 0; j < metaTextLine3.NodesCount; j++) {
+                Console.WriteLine($"Компиляция: {metaTextLine3.Nodes[j].Key}");
+                var fn = Path.GetFileNameWithoutExtension(metaTextLine3.Nodes[j].Key);
+                var text = obj + Path.DirectorySeparatorChar + fn + ".object";
+                Compile(root + Path.DirectorySeparatorChar + metaTextLine3.Nodes[j].Key, text, references);
+                var text2 = obj + Path.DirectorySeparatorChar + fn + ".hasm";
+                Generate(text, GetLibraries(obj, root), text2);
+                FAsmFiles.Add(text2);
+            }
+        }
+
+        static IList<string> GetLibraries(string s, string root) {
+            var libraries = GetLibraries(s);
+            libraries.AddRange(
+                GetLibraries(root + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar +
+                    "references"));
+            return libraries;
+        }
+
+        static List<string> GetLibraries(string root) {
+            var result = new List<string>();
+            var hlibs = Directory.GetFiles(root, "*.hlib");
+            result.AddRange(hlibs);
+            return result;
+        }
+
+        static void BuildUnifiedStore(MetaTextLine handler) {
+            var verify = handler.QueryNode("Verify");
+            if (verify == null) {
+                return;
+            }
+            var name = "";
+            var bHasMandatory = false;
+            foreach (var node in verify.Nodes) {
+                if (node.KeyValue == "-") {
+                    return;
+                }
+                if (node.Key == "Default") {
+                    continue;
+                }
+                var y = H.FindActivatorNodesInSection(node);
+                if (y == null) {
+                    return;
+                }
+                if (y.Count > 1) {
+                    return;
+                }
+                if (y.Count == 0) {
+                    bHasMandatory = true;
+                    continue;
+                }
+                if (y[0].Nodes.Count == 0) {
+                    bHasMandatory = true;
+                }
+                if (string.IsNullOrEmpty(name)) {
+                    name = y[0].Key;
+                } else if (name != y[0].Key) {
+                    return;
+                }
+            }
+            if (!bHasMandatory) {
+                return;
+            }
+            var stores = new List<MetaTextLine>();
+            if (verify.Nodes.Count <= 1) {
+                return;
+            }
+            foreach (var node in verify.Nodes) {
+                var metaTextLine4 = node.QueryNode("Store");
+                if (metaTextLine4 == null) {
+                    return;
+                }
+                stores.Add(metaTextLine4);
+            }
+            var metaTextLine5 = Intersect(stores);
+            if (metaTextLine5 == null) {
+                return;
+            }
+            if (metaTextLine5.KeyValue == "1") {
+                for (var j = 0; j < stores.Count; j++) {
+                    stores[j].KeyValue = "";
+                }
+            }
+            var metaTextLine6 = handler.QueryOrCreateNode("Store");
+            metaTextLine6.KeyValue = metaTextLine5.KeyValue;
+            foreach (var entry in metaTextLine5.Nodes) {
+                metaTextLine6.AddChildren(entry.Clone());
+                foreach (var store in stores) {
+                    store.RemoveNode(entry.Key);
+                }
+            }
+        }
+
+        static MetaTextLine Intersect(IList<MetaTextLine> nodes) {
+            switch (nodes.Count) {
+                case 0:
+                    return null;
+                case 1:
+                    return nodes[0].Clone();
+            }
+            var hashSet = new HashSet<string>();
+            hashSet.UnionWith(nodes[0].GetChildKeyNames());
+            for (var i = 1; i < nodes.Count; i++) {
+                if (nodes[0].Key != nodes[i].Key) {
+                    return null;
+                }
+                if (nodes[0].KeyValue != nodes[i].KeyValue) {
+                    return null;
+                }
+                hashSet.IntersectWith(nodes[i].GetChildKeyNames());
+            }
+            var metaTextLine = new MetaTextLine(0, nodes[0].Key, "");
+            foreach (var key in hashSet) {
+                var list = new List<MetaTextLine>();
+                for (var j = 0; j < nodes.Count; j++) {
+                    list.Add(nodes[j].QueryNode(key));
+                }
+                if (!MetaTextLine.IsEqual(list)) {
+                    return null;
+                }
+                metaTextLine.AddChildren(list[0].Clone());
+            }
+            return metaTextLine;
+        }
+    }
+
+}
