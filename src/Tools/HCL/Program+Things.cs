@@ -11,7 +11,6 @@
 using Zalnovel.Core;
 using Zalnovel.Model;
 using Zalnovel.Refactoring;
-using Zalnovel.Tools.HCL.Optimization;
 using System;
 using System.Collections.Generic;
 using System.Linq;

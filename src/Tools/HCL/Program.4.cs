@@ -1,18 +1,8 @@
-using Api;
 using Zalnovel.Core;
-using Zalnovel.Kernel;
 using Zalnovel.Model;
-using Zalnovel.Model.Complex;
-using Zalnovel.Tools.HCL.Model;
-using Zalnovel.WebDesigner.UI.Dialogs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
-using System.Windows.Input;
-using Zalnovel.Core.BVA;
-using Zalnovel.Kernel.AtomServer;
-using Zalnovel.Api.DataProviders;
 namespace Zalnovel.Tools.HCL
 {
     public partial class Program

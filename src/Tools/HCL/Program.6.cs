@@ -11,9 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Zalnovel.Handler.DialogEngine.HCL;
 using Zalnovel.Model;
-using Zalnovel.Model.Serialization;
 using Zalnovel.Core;
 using System.Text;
 using System.Security.Cryptography;

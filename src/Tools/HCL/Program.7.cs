@@ -6,7 +6,6 @@ using Zalnovel.Core;
 using Zalnovel.Model;
 using Zalnovel.Refactoring;
 
-using Newtonsoft.Json;
 
 namespace Zalnovel.Tools.HCL
 {

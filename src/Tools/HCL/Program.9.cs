@@ -406,6 +406,7 @@ namespace Zalnovel.Tools.HCL
 
     private static int Main(string[] args)
     {
+      Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
       // Configure console for russian text
       ConsoleExtensions.SetConsoleFont("Lucida Console");
       Console.OutputEncoding = Encoding.GetEncoding(1251);
