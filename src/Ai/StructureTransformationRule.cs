@@ -1,31 +1,42 @@
-using System;
-using System.Collections.Generic;
 using Zalnovel.Model;
 
 namespace Zalnovel.Ai
 {
-  // SKELETON: replaced by the real implementation
-  public interface IStructureTransformationRule
-  {
-    bool TryFire(MetaTextLine root);
-  }
-
+  /// <summary>
+  /// A rule given as a structural pattern (see StructuralMatcher) and an action that runs on
+  /// the line the pattern root matched.
+  /// </summary>
   public abstract class StructureTransformationRule : IStructureTransformationRule
   {
+    #region Public Methods
+
+    /// <summary>
+    /// Builds the pattern tree. It is read once per rule instance.
+    /// </summary>
     public abstract MetaTextLine GetPattern();
+
+    /// <summary>
+    /// Rewrites root after a successful match. Returns true if something changed.
+    /// Must not touch the siblings of root.
+    /// </summary>
     public abstract bool Fire(MetaTextLine root, StructuralMatchResult match);
-    public bool TryFire(MetaTextLine root) { throw new NotImplementedException(); }
-  }
 
-  public class StructuralMatchResult
-  {
-    public MetaTextLine QueryNamedNode(string name) { throw new NotImplementedException(); }
-    public string QueryPropertyValue(string name) { throw new NotImplementedException(); }
-  }
+    public bool TryFire(MetaTextLine root)
+    {
+      if (FPattern == null)
+        FPattern = GetPattern();
+      var match = StructuralMatcher.Match(FPattern, root);
+      if (match == null)
+        return false;
+      return Fire(root, match);
+    }
 
-  public class Transformator
-  {
-    public void AddRule(IStructureTransformationRule rule) { throw new NotImplementedException(); }
-    public int Fire(IEnumerable<MetaTextLine> nodes) { throw new NotImplementedException(); }
+    #endregion
+
+    #region Fields
+
+    private MetaTextLine FPattern;
+
+    #endregion
   }
 }
