@@ -1,7 +1,3 @@
-using System;
-using System.Diagnostics;
-using System.IO;
-using System.Text;
 using Xunit;
 using Zalnovel.Platform;
 using Zalnovel.Tools.HCL;
@@ -18,23 +14,13 @@ namespace Hcl.Tests
     [InlineData("/w/Demo/machines/Door", "<Output>")]
     public void BadCommandLinePrintsErrorAndUsage(string args, string missing)
     {
-      Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-      var dll = Path.Combine(AppContext.BaseDirectory, "hcl.dll");
-      var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
-        "\"" + dll + "\" " + args);
-      info.UseShellExecute = false;
-      info.RedirectStandardOutput = true;
-      info.StandardOutputEncoding = Encoding.GetEncoding(1251);
-      using (var process = Process.Start(info))
-      {
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
+      var run = HclRun.Start(args);
+      var output = run.Output;
 
-        Assert.Equal(1, process.ExitCode);
-        Assert.Contains("Не задан обязательный параметр " + missing, output);
-        Assert.Contains("[ERROR] Ошибка разбора параметров командной строки", output);
-        Assert.Contains("Использование: hcl.exe <Input> <Output> <CorePath> [<Native>]", output);
-      }
+      Assert.Equal(1, run.ExitCode);
+      Assert.Contains("Не задан обязательный параметр " + missing, output);
+      Assert.Contains("[ERROR] Ошибка разбора параметров командной строки", output);
+      Assert.Contains("Использование: hcl.exe <Input> <Output> <CorePath> [<Native>]", output);
     }
 
     [Theory]

@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+
+namespace Hcl.Tests
+{
+  /// <summary>
+  /// Runs the built hcl as a process, as a user starts it, on a private copy of examples/Demo.
+  /// </summary>
+  internal sealed class HclRun
+  {
+    #region Public Methods
+
+    public static HclRun Start(string args)
+    {
+      Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+      var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet",
+        "\"" + Path.Combine(AppContext.BaseDirectory, "hcl.dll") + "\" " + args);
+      info.UseShellExecute = false;
+      info.RedirectStandardOutput = true;
+      info.StandardOutputEncoding = Encoding.GetEncoding(1251);
+      using (var process = Process.Start(info))
+      {
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return new HclRun { ExitCode = process.ExitCode, Output = output };
+      }
+    }
+
+    /// <summary>Copies examples/Demo to a temporary workspace and compiles its folder <paramref name="input"/>.</summary>
+    public static HclRun OnExample(string input, string flag = "")
+    {
+      var repo = AppContext.BaseDirectory;
+      while (!Directory.Exists(Path.Combine(repo, "examples")))
+        repo = Path.GetDirectoryName(repo);
+      var workspace = Path.Combine(Path.GetTempPath(), "hcl-" + Guid.NewGuid().ToString("N"));
+      Copy(Path.Combine(repo, "examples"), workspace);
+      var root = Path.Combine(workspace, "Demo", input);
+      var package = Path.Combine(workspace, "out", Path.GetFileName(input) + ".pkg");
+      var run = Start($"\"{root}\" \"{package}\" \"{Path.Combine(repo, "stubs", "toolchain", "core.exe")}\" {flag}");
+      run.Workspace = Path.Combine(workspace, "Demo");
+      run.Obj = Path.Combine(root, "Debug", "obj");
+      run.Package = package;
+      return run;
+    }
+
+    /// <summary>Text of a file in Debug/obj (code page 1251, as hcl writes it).</summary>
+    public string ObjFile(string name)
+    {
+      return File.ReadAllText(Path.Combine(Obj, name), Encoding.GetEncoding(1251)).Replace("\r\n", "\n");
+    }
+
+    #endregion
+
+    #region Properties
+
+    public int ExitCode { get; private set; }
+    public string Output { get; private set; }
+    public string Workspace { get; private set; }
+    public string Obj { get; private set; }
+    public string Package { get; private set; }
+
+    #endregion
+
+    #region Private Methods
+
+    private static void Copy(string from, string to)
+    {
+      Directory.CreateDirectory(to);
+      foreach (var file in Directory.GetFiles(from))
+        File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+      foreach (var dir in Directory.GetDirectories(from))
+      {
+        if (Path.GetFileName(dir) != "Debug")
+          Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+      }
+    }
+
+    #endregion
+  }
+}
