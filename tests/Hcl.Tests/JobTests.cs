@@ -24,6 +24,8 @@ namespace Hcl.Tests
       // Answer (block and one-line form) becomes a Send to the stored requester
       Assert.Contains("  Ping : 85\n    Send : $D\n      Door.Pong : 1\n        Uptime : $B\n    Store\n      SourceId : $D", handlers);
       Assert.Contains("      Lamp.Off : 1\n      1 : *\n        Button.Close : 1\n        Send : $A", handlers);
+      // Raise : ?event keeps its target through RemoveRaise and becomes a re-raise of the event
+      Assert.Contains("  Echo : 137\n    Raise\n      ?event\n", handlers);
       var module = run.ObjFile("module.utx");
       Assert.Contains("    Brightness : 80\n      Variable : $B", module);
       Assert.Contains("  Goal : Demo", module);
@@ -47,7 +49,7 @@ namespace Hcl.Tests
 
       Assert.Equal(0, run.ExitCode);
       var asm = run.ObjFile("handlers.hasm");
-      foreach (var handler in new[] { "HlrUnitLoad", "OpenDoor", "CloseDoor", "ReportState", "Ping", "Alarm" })
+      foreach (var handler in new[] { "HlrUnitLoad", "OpenDoor", "CloseDoor", "ReportState", "Ping", "Echo", "Alarm" })
         Assert.Contains("function " + handler + "\n", asm);
       var code = run.ObjFile("code.def");
       Assert.Contains("  OpenDoor : 69\n    0 : " + Offset(code, "OpenDoor") + "\n", run.ObjFile("handlers.utx"));

@@ -656,7 +656,7 @@ namespace Zalnovel.Tools.HCL
         private static void RemoveRaise(MetaTextLine l)
         {
             var raise = l.QueryNode("Raise");
-            if (raise != null)
+            if (raise != null && raise.KeyValue == "")
             {
                 raise.Key = "Send";
                 raise.KeyValue = H.Registers.Self;
