@@ -116,7 +116,7 @@ namespace Zalnovel.Core
       {
         var c = args[i];
         if (c == '"')
-          i = SkipString(args, i);
+          i = MetaText.SkipString(args, i);
         else if (c == '\'' && i + 2 < args.Length && args[i + 2] == '\'')
           i += 2;
         else if (c == '<' || c == '{')
@@ -144,7 +144,7 @@ namespace Zalnovel.Core
       if (s.Length < 2 || s[0] != '<' || s[s.Length - 1] != '>')
         return null;
       var inner = s.Substring(1, s.Length - 2);
-      var colon = FindTopLevelColon(inner);
+      var colon = MetaText.FindSplit(inner);
       if (colon < 0)
         return new FunctionCall { Function = inner.Trim(), Arguments = new List<string>() };
       return new FunctionCall
@@ -161,40 +161,6 @@ namespace Zalnovel.Core
     private static bool IsEventReference(string s, string name)
     {
       return s == name || s.StartsWith(name + ".");
-    }
-
-    /// <summary>
-    /// Returns the index of the closing quote of the string that opens at start (or the last
-    /// index when it is not closed). A backslash escapes the next character.
-    /// </summary>
-    private static int SkipString(string s, int start)
-    {
-      for (var i = start + 1; i < s.Length; i++)
-      {
-        if (s[i] == '\\')
-          i++;
-        else if (s[i] == '"')
-          return i;
-      }
-      return s.Length - 1;
-    }
-
-    private static int FindTopLevelColon(string s)
-    {
-      var depth = 0;
-      for (var i = 0; i < s.Length; i++)
-      {
-        var c = s[i];
-        if (c == '"')
-          i = SkipString(s, i);
-        else if (c == '<')
-          depth++;
-        else if (c == '>' && depth > 0)
-          depth--;
-        else if (c == ':' && depth == 0)
-          return i;
-      }
-      return -1;
     }
 
     #endregion

@@ -33,22 +33,13 @@ namespace Zalnovel.Model
       if (!IsExpression(t))
         return false;
       var depth = 1;
-      var quoted = false;
       for (var i = 1; i < t.Length; i++)
       {
         var c = t[i];
-        if (quoted)
-        {
-          if (c == '\\')
-            i++;
-          else if (c == '"')
-            quoted = false;
-          continue;
-        }
         switch (c)
         {
           case '"':
-            quoted = true;
+            i = SkipString(t, i);
             break;
           case '<':
             depth++;
@@ -227,23 +218,14 @@ namespace Zalnovel.Model
       if (t.Length == 0)
         return result;
       var depth = 0;
-      var quoted = false;
       var start = 0;
       for (var i = 0; i < t.Length; i++)
       {
         var c = t[i];
-        if (quoted)
-        {
-          if (c == '\\')
-            i++;
-          else if (c == '"')
-            quoted = false;
-          continue;
-        }
         switch (c)
         {
           case '"':
-            quoted = true;
+            i = SkipString(t, i);
             break;
           case '<':
           case '[':
@@ -269,6 +251,48 @@ namespace Zalnovel.Model
       }
       result.Add(t.Substring(start).Trim());
       return result;
+    }
+
+    #endregion
+
+    #region Internal Methods
+
+    /// <summary>
+    /// Index of the first ':' outside double quotes and outside &lt;...&gt; nesting, or -1: the
+    /// split rule of a line "Key : KeyValue".
+    /// </summary>
+    internal static int FindSplit(string text)
+    {
+      var depth = 0;
+      for (var i = 0; i < text.Length; i++)
+      {
+        var c = text[i];
+        if (c == '"')
+          i = SkipString(text, i);
+        else if (c == '<')
+          depth++;
+        else if (c == '>' && depth > 0)
+          depth--;
+        else if (c == ':' && depth == 0)
+          return i;
+      }
+      return -1;
+    }
+
+    /// <summary>
+    /// Returns the index of the closing quote of the string that opens at start (or the last
+    /// index when it is not closed). A backslash escapes the next character.
+    /// </summary>
+    internal static int SkipString(string s, int start)
+    {
+      for (var i = start + 1; i < s.Length; i++)
+      {
+        if (s[i] == '\\')
+          i++;
+        else if (s[i] == '"')
+          return i;
+      }
+      return s.Length - 1;
     }
 
     #endregion

@@ -81,7 +81,7 @@ namespace Zalnovel.Model
       set
       {
         var text = value ?? "";
-        var split = FindSplit(text);
+        var split = MetaText.FindSplit(text);
         if (split < 0)
         {
           FKey = text.Trim();
@@ -410,19 +410,11 @@ namespace Zalnovel.Model
     /// </summary>
     public static string RemoveComments(string line)
     {
-      var quoted = false;
       for (var i = 0; i < line.Length; i++)
       {
         var c = line[i];
-        if (quoted)
-        {
-          if (c == '\\')
-            i++;
-          else if (c == '"')
-            quoted = false;
-        }
-        else if (c == '"')
-          quoted = true;
+        if (c == '"')
+          i = MetaText.SkipString(line, i);
         else if (c == '/' && i + 1 < line.Length && line[i + 1] == '/')
           return line.Substring(0, i).TrimEnd();
       }
@@ -432,45 +424,6 @@ namespace Zalnovel.Model
     #endregion
 
     #region Private Methods
-
-    /// <summary>
-    /// Index of the first ':' outside double quotes and outside &lt;...&gt; nesting, or -1.
-    /// </summary>
-    private static int FindSplit(string text)
-    {
-      var depth = 0;
-      var quoted = false;
-      for (var i = 0; i < text.Length; i++)
-      {
-        var c = text[i];
-        if (quoted)
-        {
-          if (c == '\\')
-            i++;
-          else if (c == '"')
-            quoted = false;
-          continue;
-        }
-        switch (c)
-        {
-          case '"':
-            quoted = true;
-            break;
-          case '<':
-            depth++;
-            break;
-          case '>':
-            if (depth > 0)
-              depth--;
-            break;
-          case ':':
-            if (depth == 0)
-              return i;
-            break;
-        }
-      }
-      return -1;
-    }
 
     private int IndexOf(MetaTextLine node)
     {
