@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using Zalnovel.Core;
 using Zalnovel.Model;
 
 namespace Zalnovel.Refactoring
@@ -77,11 +78,7 @@ namespace Zalnovel.Refactoring
     /// </summary>
     public static string MakeVariableName(string name)
     {
-      if (name.StartsWith("<") && name.EndsWith(">"))
-        return name;
-      if (name.StartsWith("?") || name.StartsWith("$"))
-        return name;
-      return "<" + name + ">";
+      return H.MakeGlobalVariableName(name);
     }
 
     /// <summary>

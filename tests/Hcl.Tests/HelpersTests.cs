@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Xunit;
 using Zalnovel.Core;
 using Zalnovel.Model;
 using Zalnovel.Refactoring;
+using static Hcl.Tests.Trees;
 
 namespace Hcl.Tests
 {
@@ -243,29 +243,6 @@ namespace Hcl.Tests
       {
         File.Delete(path);
       }
-    }
-
-    private static MetaTextLine Tree(string lines)
-    {
-      var root = new MetaTextLine(0, "");
-      var stack = new List<MetaTextLine> { root };
-      foreach (var text in lines.Split('|'))
-      {
-        var level = (text.Length - text.TrimStart().Length) / 2 + 1;
-        var line = new MetaTextLine(0, text.Trim());
-        stack.RemoveRange(level, stack.Count - level);
-        stack[level - 1].AddChildren(line);
-        stack.Add(line);
-      }
-      return root.Nodes[0];
-    }
-
-    private static string Dump(MetaTextLine line, string indent = "")
-    {
-      var result = new StringBuilder(indent + line.Value + "|");
-      foreach (var child in line.Nodes)
-        result.Append(Dump(child, indent + "  "));
-      return result.ToString();
     }
 
     #endregion

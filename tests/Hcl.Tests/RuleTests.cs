@@ -1,9 +1,8 @@
-using System.Collections.Generic;
-using System.Text;
 using Xunit;
 using Zalnovel.Ai;
 using Zalnovel.Model;
 using Zalnovel.Tools.HCL;
+using static Hcl.Tests.Trees;
 
 namespace Hcl.Tests
 {
@@ -121,39 +120,6 @@ namespace Hcl.Tests
     private static string Indent(string lines, string indent)
     {
       return indent + lines.Replace("|", "|" + indent);
-    }
-
-    // Builds a tree from '|'-separated lines indented by two spaces per level.
-    private static MetaTextLine Tree(string lines)
-    {
-      var root = new MetaTextLine(0, "");
-      var stack = new List<MetaTextLine> { root };
-      foreach (var text in lines.Split('|'))
-      {
-        var level = (text.Length - text.TrimStart().Length) / 2 + 1;
-        var line = new MetaTextLine(0, text.Trim());
-        stack.RemoveRange(level, stack.Count - level);
-        stack[level - 1].AddChildren(line);
-        stack.Add(line);
-      }
-      return root.Nodes[0];
-    }
-
-    private static string Dump(MetaTextLine line)
-    {
-      var result = new StringBuilder();
-      Dump(line, "", result);
-      return result.ToString();
-    }
-
-    private static void Dump(MetaTextLine line, string indent, StringBuilder result)
-    {
-      result.Append(indent).Append(line.Key);
-      if (line.KeyValue != "")
-        result.Append(" : ").Append(line.KeyValue);
-      result.Append('|');
-      foreach (var child in line.Nodes)
-        Dump(child, indent + "  ", result);
     }
 
     #endregion
