@@ -10,6 +10,17 @@ namespace Hcl.Tests
   /// </summary>
   internal sealed class HclRun
   {
+    #region Constructors
+
+    static HclRun()
+    {
+      // Workspaces of earlier runs are removed; those of this run stay for inspection.
+      if (Directory.Exists(FTemp))
+        Directory.Delete(FTemp, true);
+    }
+
+    #endregion
+
     #region Public Methods
 
     public static HclRun Start(string args)
@@ -34,7 +45,7 @@ namespace Hcl.Tests
       var repo = AppContext.BaseDirectory;
       while (!Directory.Exists(Path.Combine(repo, "examples")))
         repo = Path.GetDirectoryName(repo);
-      var workspace = Path.Combine(Path.GetTempPath(), "hcl-" + Guid.NewGuid().ToString("N"));
+      var workspace = Path.Combine(FTemp, Guid.NewGuid().ToString("N"));
       Copy(Path.Combine(repo, "examples"), workspace);
       var root = Path.Combine(workspace, "Demo", input);
       var package = Path.Combine(workspace, "out", Path.GetFileName(input) + ".pkg");
@@ -60,6 +71,12 @@ namespace Hcl.Tests
     public string Workspace { get; private set; }
     public string Obj { get; private set; }
     public string Package { get; private set; }
+
+    #endregion
+
+    #region Fields
+
+    private static readonly string FTemp = Path.Combine(Path.GetTempPath(), "hcl-tests");
 
     #endregion
 
