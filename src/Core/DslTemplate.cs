@@ -26,20 +26,6 @@ namespace Zalnovel.Core
   /// </summary>
   public class DslTemplate
   {
-    #region Fields
-
-    private const string ValuePlaceholder = "%Value%";
-    private const string NodesPlaceholder = "%Nodes%";
-    private const string NextValuePlaceholder = "%NextValue%";
-    private const string NextNodesPlaceholder = "%NextNodes%";
-
-    private MetaTextLine FMatch;
-    private MetaTextLine FReplace;
-    // The nodes this template has written; they are not matched again.
-    private readonly HashSet<MetaTextLine> FProduced = new HashSet<MetaTextLine>();
-
-    #endregion
-
     #region Public Methods
 
     /// <summary>
@@ -234,6 +220,20 @@ namespace Zalnovel.Core
         MergeChildren(same, s.Value);
       }
     }
+
+    #endregion
+
+    #region Fields
+
+    private const string ValuePlaceholder = "%Value%";
+    private const string NodesPlaceholder = "%Nodes%";
+    private const string NextValuePlaceholder = "%NextValue%";
+    private const string NextNodesPlaceholder = "%NextNodes%";
+
+    private MetaTextLine FMatch;
+    private MetaTextLine FReplace;
+    // The nodes this template has written; they are not matched again.
+    private readonly HashSet<MetaTextLine> FProduced = new HashSet<MetaTextLine>();
 
     #endregion
   }
