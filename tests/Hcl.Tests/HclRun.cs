@@ -42,18 +42,17 @@ namespace Hcl.Tests
     /// <summary>Copies examples/Demo to a temporary workspace and compiles its folder <paramref name="input"/>.</summary>
     public static HclRun OnExample(string input, string flag = "")
     {
-      var repo = AppContext.BaseDirectory;
-      while (!Directory.Exists(Path.Combine(repo, "examples")))
-        repo = Path.GetDirectoryName(repo);
-      var workspace = Path.Combine(FTemp, Guid.NewGuid().ToString("N"));
-      Copy(Path.Combine(repo, "examples"), workspace);
-      var root = Path.Combine(workspace, "Demo", input);
-      var package = Path.Combine(workspace, "out", Path.GetFileName(input) + ".pkg");
-      var run = Start($"\"{root}\" \"{package}\" \"{Path.Combine(repo, "stubs", "toolchain", "core.exe")}\" {flag}");
-      run.Workspace = Path.Combine(workspace, "Demo");
-      run.Obj = Path.Combine(root, "Debug", "obj");
-      run.Package = package;
-      return run;
+      return OnWorkspace(input, flag, null);
+    }
+
+    /// <summary>
+    /// Compiles the input folder of slip case <paramref name="slip"/> (tests/Hcl.Tests/Slips/sNN/&lt;Folder&gt;),
+    /// laid at Demo/slips/&lt;Folder&gt; of a copy of examples/Demo.
+    /// </summary>
+    public static HclRun OnSlip(string slip, string flag = "")
+    {
+      var folder = Path.GetFileName(Directory.GetDirectories(Path.Combine(Repository, "tests", "Hcl.Tests", "Slips", slip))[0]);
+      return OnWorkspace("slips/" + folder, flag, slip);
     }
 
     /// <summary>Text of a file in Debug/obj (code page 1251, as hcl writes it).</summary>
@@ -72,6 +71,17 @@ namespace Hcl.Tests
     public string Obj { get; private set; }
     public string Package { get; private set; }
 
+    private static string Repository
+    {
+      get
+      {
+        var repo = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(repo, "examples")))
+          repo = Path.GetDirectoryName(repo);
+        return repo;
+      }
+    }
+
     #endregion
 
     #region Fields
@@ -81,6 +91,22 @@ namespace Hcl.Tests
     #endregion
 
     #region Private Methods
+
+    private static HclRun OnWorkspace(string input, string flag, string slip)
+    {
+      var repo = Repository;
+      var workspace = Path.Combine(FTemp, Guid.NewGuid().ToString("N"));
+      Copy(Path.Combine(repo, "examples"), workspace);
+      if (slip != null)
+        Copy(Path.Combine(repo, "tests", "Hcl.Tests", "Slips", slip), Path.Combine(workspace, "Demo", "slips"));
+      var root = Path.Combine(workspace, "Demo", input);
+      var package = Path.Combine(workspace, "out", Path.GetFileName(input) + ".pkg");
+      var run = Start($"\"{root}\" \"{package}\" \"{Path.Combine(repo, "stubs", "toolchain", "core.exe")}\" {flag}");
+      run.Workspace = Path.Combine(workspace, "Demo");
+      run.Obj = Path.Combine(root, "Debug", "obj");
+      run.Package = package;
+      return run;
+    }
 
     private static void Copy(string from, string to)
     {
