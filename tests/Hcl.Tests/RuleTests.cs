@@ -27,6 +27,9 @@ namespace Hcl.Tests
     [InlineData("Answer : Ack|  Code : 0|  Reason : 2", "Send : ?activator.SourceId|  Ack|    Code : 0|    Reason : 2", 1)]
     [InlineData("Answer : Ack : 1", "Send : ?activator.SourceId|  Ack : 1", 1)]
     [InlineData("Answer : ?event", "Send : ?activator.SourceId|  ?event", 1)]
+    // beside a Send, the one-line Answer is merged into it as the block form is by ExpandAnswer
+    [InlineData("Send : <Bell>|  Bell.Ring : 1|Answer : Pong : 1|  Count : 5",
+      "Send|  00 : <Bell>|    Bell.Ring : 1|  01 : ?activator.SourceId|    Pong : 1|      Count : 5", 1)]
     public void HierarchicalRulesRewriteNestedLines(string line, string expected, int count)
     {
       // The line sits two levels down, next to a sibling that must stay untouched.
@@ -48,9 +51,9 @@ namespace Hcl.Tests
     [Fact]
     public void AnswerShortIgnoresAnEmptyMessage()
     {
-      var line = Tree("Answer|  Ack : 1");
+      var line = Tree("OnX|  Answer|    Ack : 1");
       Assert.False(new AnswerShortTransform().TryFire(line));
-      Assert.Equal("Answer|  Ack : 1|", Dump(line));
+      Assert.Equal("OnX|  Answer|    Ack : 1|", Dump(line));
     }
 
     #endregion
