@@ -22,7 +22,18 @@ namespace Hcl.Tests
     #region Program+Things.cs, Program.5.cs (s10-s15)
 
     [Theory]
-    [InlineData("s07", "", "handlers.utx", "Text : Closing", null)]
+    // s10 Three: TryDisjoinCommonPart3Parts returns handler3 (Hlr2) with the others
+    [InlineData("s10", "", "handlers.utx", "  Hlr2 : 66\n    Verify\n      0 : *\n        Display.Answer : 1\n        Send : $B\n          Lamp.Confirm : 1", null)]
+    // s11 Dflt: RemoveDefaultSectionInVerify renames Default only after the activator check
+    [InlineData("s11", "", "handlers.utx", "  Any : 69\n    Send : $A\n      Lamp.On : 1", "Mode : 1")]
+    // s12 Flag: IsDirectMapping reads type2 from Type2
+    [InlineData("s12", "", "handlers.utx", "Text : <g:Hcl,HclM0,$B>", "Text : $B")]
+    // s13 Route: FindDifferences (list form) compares the top-level values
+    [InlineData("s13", "", "handlers.utx", "    Send : <t:<g:Hcl,HclM0,$C>>\n      Lamp.Off : 1\n    Store\n      Side : $C", "Send : $A")]
+    // s14 Keys: CanVerifyBeReducedWithMapping needs every section to test section 0's argument
+    [InlineData("s14", "", "handlers.utx", "      1 : *\n        Button.Close : 1\n          Side : 2", "<g:Hcl")]
+    // s15 Mid: CanVerifyBeReducedWithMapping allows a section without condition only as the last one
+    [InlineData("s15", "", "handlers.utx", "      1 : *\n        Button.Close : 1\n        Send : $A", "<g:Hcl")]
     public void DisjoinAndMappingSlipsAreMended(string slip, string flag, string file, string expected, string unexpected)
     {
       Check(slip, flag, file, expected, unexpected);

@@ -165,6 +165,7 @@ namespace Zalnovel.Tools.HCL
             // that state through handler2 and handler3.
             result.Add(handler1);
             result.Add(handler2);
+            result.Add(handler3);
             result.Add(handlerEmpty);
 
             return result;
@@ -1157,8 +1158,7 @@ namespace Zalnovel.Tools.HCL
         /// <summary>
         /// Turns the Default section into an ordinary * section under the next free index, then
         /// gives it one condition per activator that leads to h in the machine. The rename happens
-        /// before the activator check, so a false return from that check leaves the section renamed
-        /// but without conditions.
+        /// after the activator check, so a false return from that check leaves the section as it was.
         /// </summary>
         private static bool RemoveDefaultSectionInVerify(MetaTextLine h, MetaTextLine machine)
         {
@@ -1170,14 +1170,14 @@ namespace Zalnovel.Tools.HCL
             if (section == null)
                 return false;
 
-            string next = Refactor.QueryNextSectionIndex(verify);
-            section.Value = next + " : *";
-
             var activator = h.Key;
 
             var activatorList = GetActivatorsListForHandler(activator, machine);
             if (activatorList.Contains("Default"))
                 return false;
+
+            string next = Refactor.QueryNextSectionIndex(verify);
+            section.Value = next + " : *";
             foreach (var c in activatorList)
             {
                 // Each activator gets the single value that all sections agree on, and 0

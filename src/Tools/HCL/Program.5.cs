@@ -377,6 +377,8 @@ namespace Zalnovel.Tools.HCL
         MetaTextLine other = Find(l2, line.Key);
         if (other == null)
           return null;
+        if(line.KeyValue != other.KeyValue)
+          result.Add(new Difference(root+"\\"+line.Key, line.KeyValue, other.KeyValue));
         List<Difference> diffs = FindDifferences(root + "\\" + line.Key, line, other);
         if (diffs == null)
           return null;
@@ -508,7 +510,7 @@ namespace Zalnovel.Tools.HCL
     private static bool IsDirectMapping(MetaTextLine m)
     {
       string type1 = m.QueryNode("Type1").KeyValue;
-      string type2 = m.QueryNode("Type1").KeyValue;
+      string type2 = m.QueryNode("Type2").KeyValue;
 
       if (type1 == type2 && type2 == "bool")
       {
@@ -617,13 +619,15 @@ namespace Zalnovel.Tools.HCL
           return false;
         if (sections[idx].Activator.NodesCount != sections[0].Activator.NodesCount)
         {
-          if (sections[idx].Activator.NodesCount != 0)
+          if (sections[idx].Activator.NodesCount != 0 || idx != verify.Nodes.Count - 1)
             return false; // allows null activator only in last sections
           
           if (unnamed)
             return false; // not more than one unnamed section
           unnamed = true;
         }
+        else if (sections[idx].Activator.Nodes[0].Key != sections[0].Activator.Nodes[0].Key)
+          return false; // each section must test the same argument
         if (!CompareTrees(sections[0].Reaction, sections[1].Reaction))
           return false;
       }
