@@ -110,6 +110,7 @@ namespace Hcl.Tests
       Assert.Contains("[ERROR] E0020004 Такой обработчик не привязан к переходам Forgotten", run.Output);
       Assert.Contains("[ERROR] E0020003 Такой обработчик не определен Missing", run.Output);
       Assert.Contains("Неизвестная процедура: Vanished", run.Output);
+      Assert.DoesNotContain("[ERROR] [ERROR]", run.Output);
       Assert.Contains("[FATAL] Conversion failed.", run.Output);
       Assert.DoesNotContain("Forgotten", run.ObjFile("handlers.utx"));
     }

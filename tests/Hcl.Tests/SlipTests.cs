@@ -11,7 +11,24 @@ namespace Hcl.Tests
     #region Program.8.cs, Program.2.cs, HNextGenerator.cs (s01-s09)
 
     [Theory]
-    [InlineData("s07", "", "handlers.utx", "Text : Closing", null)]
+    // s01 Chain, ExpandCall: every sibling Call is expanded, not only the last
+    [InlineData("s01", "", "handlers.utx", "      2 : $A\n        Lamp.One : 1\n          Arg : 1", "Call <One>")]
+    // s02 Lights, CollapseSend: the children of step 0 keep their order, so Steps and Direct merge
+    [InlineData("s02", "", "handlers.utx", "  Steps : 69\n    Send : $A\n      Lamp.On : 1\n      Lamp.Blink : 1\n      Lamp.Off : 1", "Lamp.Off : 1\n      Lamp.Blink")]
+    // s03 Pins, Instrument (foreach): the loop variable ?pin is cut at " in ", not inside "pin"
+    [InlineData("s03", "", "handlers.utx", "  SetPins : 77\n    Send\n      0 : $A\n        Lamp.Set : 1\n          Pin : 1\n      1 : $A\n        Lamp.Set : 1\n          Pin : 2", "Pin : $B")]
+    // s04 Plant, ExpandSchemeLinks: the Create setting is not turned into a link of its own
+    [InlineData("s04", "", "scheme.utx", "Role : feed\n        Create : True", "To : Create")]
+    // s05 Panel, FindNextSectionLabelOnSourceFilter: the Lamp filter jumps to the Fan section l01
+    [InlineData("s05", "-hnext", "handlers.hasm", "  push\t#00\n  eq\t2\n  njump\tl01\n", "push\t#00\n  eq\t2\n  njump\tl02")]
+    // s06 Panel, FindNextSectionLabelOnSourceFilter: the Lamp filter jumps past both Lamp sections to l02, which ends
+    [InlineData("s06", "-hnext", "handlers.hasm", "l02:\n  end\n", "njump\tl01\n  push\t$00")]
+    // s07 Sign, InterpolatedStringToLambda: $"Closing" keeps its quotes
+    [InlineData("s07", "", "handlers.utx", "Text : \"Closing\"", "Text : Closing")]
+    // s08 Lights, TryMinimizeSetSections: the received ?x is not overwritten by the constant
+    [InlineData("s08", "", "handlers.utx", "      $B : 5\n    Send : $A\n      Lamp.Query : 1\n        Arg : $B", "Text : 5")]
+    // s09 Lights, ConvertHandler: handler type 131 is generated as a Verify handler
+    [InlineData("s09", "-hnext", "handlers.hasm", "  resend\t$00\n  send\n  end\nl01:\n  push\t#00\n  message\t0\n  send\n  end\n", "pop\t$00\n  end")]
     public void ExpansionAndCodegenSlipsAreMended(string slip, string flag, string file, string expected, string unexpected)
     {
       Check(slip, flag, file, expected, unexpected);

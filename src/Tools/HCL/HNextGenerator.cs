@@ -96,6 +96,7 @@ namespace Zalnovel.Tools.HCL
                 case "67":
                 case "66":
                 case "130":
+                case "131":
                     return ConvertVerifyHandler(handler);
                 default:
                     return ConvertSendHandler(handler);
@@ -446,8 +447,9 @@ namespace Zalnovel.Tools.HCL
                             body = body + GenerateGetArgument("$00", "SourceId");
                             body = body + Convert(section.KeyValue);
                             body = body + "  eq\t2\n";
-                            body = body + $"  njump\tl{FindNextSectionLabelOnSourceFilter(count, verify, section):D2}\n";
-                            maxcount = Math.Max(maxcount, count);
+                            var ln = FindNextSectionLabelOnSourceFilter(count, verify, section);
+                            body = body + $"  njump\tl{ln:D2}\n";
+                            maxcount = Math.Max(maxcount, ln);
                             objFilter = section.KeyValue;
                             FStoredBeforeJump = 0;
                             FBorder = FIndexCopy.Count;
@@ -566,10 +568,10 @@ namespace Zalnovel.Tools.HCL
             {
                 if (section.KeyValue == "*")
                     return counter;
-                for (var i = counter + 1; i < verify.Nodes.Count; i++)
+                for (var i = counter; i < verify.Nodes.Count; i++)
                     if (verify.Nodes[i].KeyValue != section.KeyValue)
                         return i;
-                return verify.NodesCount - 1;
+                return verify.NodesCount;
             }
             return counter;
         }

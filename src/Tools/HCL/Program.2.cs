@@ -417,7 +417,7 @@ namespace Zalnovel.Tools.HCL
             }
             if (stringOpened) r += "\"";
             r += ">";
-            if (!haveExpressions) return content;
+            if (!haveExpressions) return value.Substring(1);
             return r;
         }
 
@@ -876,7 +876,7 @@ namespace Zalnovel.Tools.HCL
                 {
                     if (H.IsLocalVariable(variable.Key))
                     {
-                        if (CanBeInlined(variable.Key, reaction))
+                        if (CanBeInlined(variable.Key, line))
                         {
                             InlineVariable(reaction, variable.Key, variable.KeyValue);
                         }

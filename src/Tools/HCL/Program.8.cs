@@ -171,7 +171,7 @@ namespace Zalnovel.Tools.HCL
         /// <summary>
         /// Replaces a Call node under line with the body of a template file and recurses,
         /// depth-first, through the whole tree. Among line's children, the last one whose key
-        /// starts with "Call" is the one expanded at this level.
+        /// starts with "Call" is expanded first, and line is then walked again for the others.
         /// </summary>
         static void ExpandCall(string root, MetaTextLine line)
         {
@@ -200,7 +200,7 @@ namespace Zalnovel.Tools.HCL
 
                 if (string.IsNullOrEmpty(name))
                 {
-                    RegisterError("[ERROR] Не указано имя процедуры: " + call.Key + ", line: " + line.Key);
+                    RegisterError("Не указано имя процедуры: " + call.Key + ", line: " + line.Key);
                     return;
                 }
                 MetaTextLine n;
@@ -208,7 +208,7 @@ namespace Zalnovel.Tools.HCL
                 n = MetaTextParser.ParseFile(root + Path.DirectorySeparatorChar + "Templates" + Path.DirectorySeparatorChar + name + ".utx");
                 if (n == null)
                 {
-                    RegisterError("[ERROR] Неизвестная процедура: " + name + ", line: " + line.Key);
+                    RegisterError("Неизвестная процедура: " + name + ", line: " + line.Key);
                     return;
                 }
 
@@ -273,12 +273,9 @@ namespace Zalnovel.Tools.HCL
                     call.Parent.RemoveNode(call);
                 }
 
-                // A second pass over line's children expands any Call nodes that the inserted
-                // template brought in.
-                foreach (MetaTextLine child in line.Nodes)
-                {
-                    ExpandCall(root, child);
-                }
+                // A second pass over line itself expands the Call siblings left before this one
+                // and any Call nodes that the inserted template brought in.
+                ExpandCall(root, line);
             }
         }
 
@@ -768,9 +765,9 @@ namespace Zalnovel.Tools.HCL
                         line.RemoveNode(n);
                         foreach (MetaTextLine l in n.Nodes)
                         {
-                            // Each child is inserted at position 0, so the moved children end up
-                            // in reverse order: A, B becomes B, A ahead of the existing nodes.
-                            line.Insert(0, l);
+                            // Each child is inserted at its own index, so the moved children keep
+                            // their order: A, B stays A, B ahead of the existing nodes.
+                            line.Insert(n.Nodes.IndexOf(l), l);
                         }
                     }
                 }
@@ -925,15 +922,15 @@ namespace Zalnovel.Tools.HCL
                 else if (kv.StartsWith("foreach"))
                 {
                     // Expects "foreach (x in [..])". The loop variable is everything before the
-                    // first occurrence of "in", and the list after it is split by
+                    // first occurrence of " in ", and the list after it is split by
                     // MetaText.ParseArray.
                     string p = kv.Substring(7).Trim();
                     if (p.StartsWith("(") && p.EndsWith(")"))
                         p = p.Substring(1, p.Length - 2);
 
-                    int i = p.IndexOf("in");
+                    int i = p.IndexOf(" in ");
                     string pp = p.Substring(0, i).Trim();
-                    string pv = p.Substring(i + 2).Trim();
+                    string pv = p.Substring(i + 4).Trim();
 
                     foreach (string v in MetaText.ParseArray(pv))
                     {
@@ -1258,6 +1255,8 @@ namespace Zalnovel.Tools.HCL
 
                     foreach (MetaTextLine m in ln.Nodes)
                     {
+                        if (m.Key == "Create")
+                            continue;
                         FSections++;
                         MetaTextLine link = links.AddChildren(FSections.ToString(), "directed");
                         link.AddChildren("To", m.Key);
