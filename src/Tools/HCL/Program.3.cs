@@ -167,7 +167,7 @@ namespace Zalnovel.Tools.HCL
                 foreach (var d in l.Nodes)
                 {
                     val += MetaTextLine.RemoveComments( d.Value).Trim();
-                    l.Parent = null;
+                    d.Parent = null;
                 }
                 l.Clear();
                 l.KeyValue = val;
@@ -178,7 +178,7 @@ namespace Zalnovel.Tools.HCL
                 foreach (var d in l.Nodes)
                 {
                     val += d.Value.Trim();
-                    l.Parent = null;
+                    d.Parent = null;
                 }
                 l.Clear();
                 l.KeyValue = val;
@@ -573,8 +573,8 @@ namespace Zalnovel.Tools.HCL
 
         /// <summary>
         /// A Verify with exactly one case is removed when that case has no other section with
-        /// children apart from Set, Store, Send and Raise. Its Raise, or its Send if there is no
-        /// Raise, is merged into the parent, followed by Set and Store.
+        /// children apart from Set, Store, Send and Raise. Its Raise and its Send, each one that is
+        /// there, are merged into the parent, followed by Set and Store.
         /// </summary>
         private static void RemoveRedundantVerify(MetaTextLine handlers)
         {
@@ -600,9 +600,12 @@ namespace Zalnovel.Tools.HCL
 
                     }
                 }
-                var raise = verifyCase.QueryNode("Raise") ?? verifyCase.QueryNode("Send");
+                var raise = verifyCase.QueryNode("Raise");
                 if (raise != null)
                     handlers.Parent.AddOrMergeChildren(raise);
+                var send = verifyCase.QueryNode("Send");
+                if (send != null)
+                    handlers.Parent.AddOrMergeChildren(send);
                 var set = verifyCase.QueryNode("Set");
                 if (set != null)
                 {
@@ -717,15 +720,15 @@ namespace Zalnovel.Tools.HCL
                         var rule = receive.AddChildren(i.ToString(), "*");
                         var verify = new MetaTextLine(0, templt);
                         if( awaitcondition != null )
-                            verify.AddRange(awaitcondition.Nodes);
+                            verify.AddRange(awaitcondition.Clone().Nodes);
                         verify.AddChildren(selects.KeyValue, d.Key);
                         rule.AddChildren(verify);
                         foreach (var act in d.Nodes)
                             rule.AddChildren(act.Clone());
-                        if (sends != null) rule.AddChildren(sends);
-                        if (raises != null) rule.AddChildren(raises);
-                        if (invokes != null) rule.AddChildren(invokes);
-                        if (sets != null) rule.AddChildren(sets);
+                        if (sends != null) rule.AddChildren(sends.Clone());
+                        if (raises != null) rule.AddChildren(raises.Clone());
+                        if (invokes != null) rule.AddChildren(invokes.Clone());
+                        if (sets != null) rule.AddChildren(sets.Clone());
 
                         i++;
                     }
@@ -791,15 +794,15 @@ namespace Zalnovel.Tools.HCL
                             {
                                 var rule = receive.AddChildren(i.ToString(), "*");
                                 var verify = new MetaTextLine(0, templt);
-                                verify.AddRange(awaitcondition.Nodes);
+                                verify.AddRange(awaitcondition.Clone().Nodes);
                                 verify.AddChildren(selects.KeyValue, d.Key);
                                 rule.AddChildren(verify);
                                 foreach (var act in d.Nodes)
                                     rule.AddChildren(act.Clone());
-                                if (sends != null) rule.AddChildren(sends);
-                                if (raises != null) rule.AddChildren(raises);
-                                if (invokes != null) rule.AddChildren(invokes);
-                                if (sets != null) rule.AddChildren(sets);
+                                if (sends != null) rule.AddChildren(sends.Clone());
+                                if (raises != null) rule.AddChildren(raises.Clone());
+                                if (invokes != null) rule.AddChildren(invokes.Clone());
+                                if (sets != null) rule.AddChildren(sets.Clone());
 
                                 i++;
                             }

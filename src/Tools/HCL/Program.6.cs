@@ -75,14 +75,14 @@ namespace Zalnovel.Tools.HCL
     /// Rewrites register length references into the "&lt;G:...&gt;" form throughout the subtree,
     /// taking the register as "$" plus exactly one character. Example: "x &gt; $1.Length" gives p =
     /// 4 and Substring(6,7) = ".Length", so ps = "$1" and the value becomes "x &gt; &lt;G:$1&gt;".
-    /// Only the first "$" is tested, but Replace then rewrites every "$1.Length" in the value.
+    /// Each "$" is tested in turn, and Replace then rewrites every "$1.Length" in the value.
     /// </summary>
     private static void FixLengthOnRegister(MetaTextLine line)
     {
       var c = line.KeyValue;
-      if (!string.IsNullOrEmpty(c) && c.Contains("$") && c.Length > 2 && c.Contains("Length"))
+      var p = -1;
+      while (!string.IsNullOrEmpty(c) && c.Length > 2 && c.Contains("Length") && (p = c.IndexOf("$", p + 1, StringComparison.Ordinal)) >= 0)
       {
-        var p = c.IndexOf("$", StringComparison.Ordinal);
         // p + 9 is p + 2 for the register plus 7 for ".Length", so the Substring call has enough
         // characters.
         if (c.Length >= p + 9 && c.Substring(p + 2, 7) == ".Length")
@@ -178,12 +178,12 @@ namespace Zalnovel.Tools.HCL
     }
 
     /// <summary>
-    /// Removes the last 8 characters, the length of ".Default", so "Ask.Default" becomes "Ask". The
-    /// match is a plain prefix test, so "Asked.X" is kept as well as "Ask.Yes".
+    /// Removes the last 7 characters, the length of "Default", so "Ask.Default" becomes "Ask.". The
+    /// match is a plain prefix test, so "Ask.Yes" is kept but "Asked.X" is not.
     /// </summary>
     private static HashSet<string> FilterActivators(IEnumerable<string> activators, string p)
     {
-      p = p.Substring(0, p.Length - 8);
+      p = p.Substring(0, p.Length - 7);
       HashSet<string> result = new HashSet<string>();
 
       foreach (var activator in activators)
@@ -577,14 +577,14 @@ namespace Zalnovel.Tools.HCL
     }
 
     /// <summary>
-    /// Returns the MD5 digest of the name's ASCII bytes as 32 lowercase hex characters, two per
+    /// Returns the MD5 digest of the name's UTF-8 bytes as 32 lowercase hex characters, two per
     /// byte via "x2". The same input always gives the same name, so one field maps to one variable
     /// across handlers.
     /// </summary>
     private static string MakeLocalVariableName(string varname)
     {
         // create byte array from string
-        byte[] temp = Encoding.ASCII.GetBytes(varname);
+        byte[] temp = Encoding.UTF8.GetBytes(varname);
         // MD5 is a 128-bit message digest algorithm.
         MD5 algo = new MD5CryptoServiceProvider();
         byte[] hash = algo.ComputeHash(temp);
@@ -983,8 +983,8 @@ namespace Zalnovel.Tools.HCL
     }
 
     /// <summary>
-    /// Unlike the verify variant, "-" branches are not skipped here; only Ignore branches are.
-    /// "Default" is added as a literal key when that branch exists.
+    /// As in the verify variant, Ignore and "-" branches are skipped. "Default" is added as a
+    /// literal key when that branch exists.
     /// </summary>
     private static IEnumerable<string> GetReceiveActivatorsSection(MetaTextLine handler)
     {
@@ -993,7 +993,7 @@ namespace Zalnovel.Tools.HCL
       var receive = rcv.QueryNode("Receive");
       foreach (var node in receive.Nodes)
       {
-        if (node.Key != "Ignore") result.UnionWith(H.FindActivatorsInSection(node));
+        if (node.Key != "Ignore" && node.KeyValue != "-") result.UnionWith(H.FindActivatorsInSection(node));
       }
 
       if (receive.QueryNode("Default") != null) result.Add("Default");
@@ -1126,8 +1126,8 @@ namespace Zalnovel.Tools.HCL
 
     /// <summary>
     /// The second handler always gets value "2" and holds the extracted receive section. Its
-    /// Default branches contribute the literal "Default", and every other branch contributes its
-    /// activators as found by H.FindActivatorsInSection.
+    /// Default branches contribute the literal "Default", "-" branches are skipped, and every other
+    /// branch contributes its activators as found by H.FindActivatorsInSection.
     /// </summary>
     private static string GetSecondHandler(MetaTextLine handlers, MetaTextLine handler, out IEnumerable<string> activators)
     {
@@ -1141,7 +1141,7 @@ namespace Zalnovel.Tools.HCL
       foreach (var node in sendSection.Nodes)
       {
         if (node.Key == "Default") result.Add("Default");
-        else result.UnionWith(H.FindActivatorsInSection(node));
+        else if (node.KeyValue != "-") result.UnionWith(H.FindActivatorsInSection(node));
       }
 
       activators = result;
