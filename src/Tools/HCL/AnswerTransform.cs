@@ -37,7 +37,7 @@ namespace Zalnovel.Tools.HCL
     public override MetaTextLine GetPattern()
     {
       var pattern = new MetaTextLine(0, "<sm-*> : <sm-*>");
-      pattern.AddChildren(new MetaTextLine(0, "Answer : <sm-variable(Message)>"));
+      pattern.AddChildren(new MetaTextLine(0, "Answer : <sm-*>"));
       pattern.AddChildren(new MetaTextLine(0, "<sm-collection(Rest)>"));
       return pattern;
     }
