@@ -33,9 +33,12 @@ namespace Hcl.Tests
       info.StandardOutputEncoding = Encoding.GetEncoding(1251);
       using (var process = Process.Start(info))
       {
-        var output = process.StandardOutput.ReadToEnd();
+        // A run that hangs is killed after a minute, so it fails with a non-zero exit code.
+        var output = process.StandardOutput.ReadToEndAsync();
+        if (!process.WaitForExit(60000))
+          process.Kill(true);
         process.WaitForExit();
-        return new HclRun { ExitCode = process.ExitCode, Output = output };
+        return new HclRun { ExitCode = process.ExitCode, Output = output.Result };
       }
     }
 

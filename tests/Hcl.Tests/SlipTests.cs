@@ -86,7 +86,7 @@ namespace Hcl.Tests
 
     #endregion
 
-    private static void Check(string slip, string flag, string file, string expected, string unexpected)
+    internal static void Check(string slip, string flag, string file, string expected, string unexpected)
     {
       var run = HclRun.OnSlip(slip, flag);
 

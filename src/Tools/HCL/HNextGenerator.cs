@@ -309,6 +309,7 @@ namespace Zalnovel.Tools.HCL
                 param = param.Substring(0, param.Length - 7);
                 var code2 = GenerateGetArgument(message, param);
                 code2 += "  length\n";
+                code2 += $"  peek\t${FCounter:D2}\n";
                 FIndex.Add(key, FCounter);
                 FCounter++;
                 return code2;
@@ -1364,8 +1365,10 @@ namespace Zalnovel.Tools.HCL
 
         private static string GenerateRangeCheck (string l1,string u1,string l2,string u2)
         {
-            var register = "";
-            var code = GenerateRangeCheck(l1,u1,ref register);
+            // The checked value is kept in a register, since each range reads it again.
+            var register = $"{FCounter:D2}";
+            FCounter++;
+            var code = $"  pop\t${register}\n" + GenerateRangeCheck(l1,u1,ref register);
 
             code += $"  cjump\tlrs{FRangeCheckLabels:D2}\n";
 

@@ -934,6 +934,8 @@ namespace Zalnovel.Tools.HCL
             foreach (var st in states.Nodes)
             {
 
+                if (st.QueryNode("Transitions") == null)
+                    continue;
                 foreach (var route in st.QueryNode("Transitions").Nodes)
                 {
                     var h = route.QueryNode("Handler");
@@ -1224,6 +1226,8 @@ namespace Zalnovel.Tools.HCL
 
             foreach (var st in machine.QueryNode("States").Nodes)
             {
+                if (st.QueryNode("Transitions") == null)
+                    continue;
                 foreach (var trans in st.QueryNode("Transitions").Nodes)
                 {
                     var react = trans.QueryNode("Handler");

@@ -161,6 +161,8 @@ namespace Zalnovel.Tools.HCL
             var bundle = machine.QueryNode("States");
             foreach (var state in bundle.Nodes)
             {
+                if (state.QueryNode("Transitions") == null)
+                    continue;
                 foreach (var transition in state.QueryNode("Transitions").Nodes)
                 {
                     var h = transition.QueryNode("Handler");
@@ -190,6 +192,8 @@ namespace Zalnovel.Tools.HCL
                 foreach (var stateName in localStates)
                 {
                     var state = bundle.QueryNode(stateName);
+                    if (state.QueryNode("Transitions") == null)
+                        continue;
                     foreach (var transition in state.QueryNode("Transitions").Nodes)
                     {
                         var h = transition.QueryNode("Handler");
@@ -202,7 +206,7 @@ namespace Zalnovel.Tools.HCL
                         {
                             if (transition.Key.StartsWith("Kernel.Pulse"))
                             {
-                                if (!localStates.Contains(transition.KeyValue))
+                                if (FVisited.Add(transition.KeyValue))
                                     newStates.Add(transition.KeyValue);
                             }
                         }
@@ -226,6 +230,8 @@ namespace Zalnovel.Tools.HCL
             else return set;
             var states = machine.QueryNode("States");
             var s = states.QueryNode(state);
+            if (s.QueryNode("Transitions") == null)
+                return set;
             foreach (var transition in s.QueryNode("Transitions").Nodes)
             {
                 var h = transition.QueryNode("Handler");
@@ -307,6 +313,8 @@ namespace Zalnovel.Tools.HCL
             var bundle = machine.QueryNode("States");
             foreach (var state in bundle.Nodes)
             {
+                if (state.QueryNode("Transitions") == null)
+                    continue;
                 foreach (var transition in state.QueryNode("Transitions").Nodes)
                 {
                     var h2 = transition.QueryNode("Handler");
@@ -328,6 +336,8 @@ namespace Zalnovel.Tools.HCL
             var bundle = machine.QueryNode("States");
             foreach (var state in bundle.Nodes)
             {
+                if (state.QueryNode("Transitions") == null)
+                    continue;
                 foreach (var transition in state.QueryNode("Transitions").Nodes)
                 {
                     var h2 = transition.QueryNode("Handler");
@@ -504,11 +514,8 @@ namespace Zalnovel.Tools.HCL
                         var verify = handler.QueryNode("Verify");
                         if (verify != null)
                         {
-                            foreach (var node in verify.Nodes)
-                            {
-                                if (node.KeyValue == "-")
-                                    return;
-                            }
+                            if (verify.Nodes.Exists(node => node.KeyValue == "-"))
+                                continue;
 
                             foreach (var target in verify.Nodes)
                             {

@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Zalnovel.Core;
 using Zalnovel.Model;
@@ -491,9 +492,9 @@ namespace Zalnovel.Tools.HCL
                                     {
                                         if (IsConstant(p.KeyValue))
                                         {
-                                            // Add throws ArgumentException if two predicates in
-                                            // one case give the same key.
-                                            kvs.Add("?activator." + p.Key, p.KeyValue);
+                                            // Written with the indexer, so a later predicate with
+                                            // the same key replaces an earlier one.
+                                            kvs["?activator." + p.Key] = p.KeyValue;
                                         }
                                     }
                                 }
@@ -634,14 +635,14 @@ namespace Zalnovel.Tools.HCL
         /// <summary>
         /// Expands an Invoke into a Send that carries a Receive waiting for the reply. Its Await,
         /// Send, Raise, Invoke, Set and Select parts are detached first; they become the body of
-        /// the reply handler.
+        /// the reply handler. An Invoke that holds nothing but those parts is left as it is.
         /// </summary>
         private static void ExpandAsync(MetaTextLine line)
         {
             
             var send = line.QueryNode("Send");
             var invoke = line.QueryNode("Invoke");
-            if (invoke != null)
+            if (invoke != null && invoke.Nodes.Exists(n => !new[] {"Await", "Send", "Raise", "Invoke", "Set", "Select"}.Contains(n.Key)))
             {
                 var awaitcondition = invoke.QueryNode("Await");
                 var sends = invoke.QueryNode("Send");
@@ -655,8 +656,6 @@ namespace Zalnovel.Tools.HCL
                 if (invokes != null) invoke.RemoveNode(invokes);
                 if (sets != null) invoke.RemoveNode(sets);
                 if (selects != null) invoke.RemoveNode(selects);
-                // If nothing but those parts was under the Invoke, the method returns straight
-                // away.
                 if (invoke.Nodes.Count == 0)
                     return;
                 if (send != null)
@@ -752,7 +751,8 @@ namespace Zalnovel.Tools.HCL
                 if (send.Key == "Send")
                 {
                     var awaitcondition = send.QueryNode("Await");
-                    if (awaitcondition!= null)
+                    // A Send that holds nothing but the parts below is left as it is.
+                    if (awaitcondition!= null && send.Nodes.Exists(n => !new[] {"Await", "Send", "Raise", "Invoke", "Set", "Select"}.Contains(n.Key)))
                     {
 
                         var sends = send.QueryNode("Send");
@@ -766,7 +766,6 @@ namespace Zalnovel.Tools.HCL
                         if (invokes != null) send.RemoveNode(invokes);
                         if (sets != null) send.RemoveNode(sets);
                         if (selects != null) send.RemoveNode(selects);
-                        // If the Send had only these parts, the method returns.
                         if (send.Nodes.Count == 0)
                             return;
 

@@ -117,6 +117,8 @@ namespace Zalnovel.Tools.HCL
             foreach (MetaTextLine state in states.Nodes)
             {
                 MetaTextLine transitions = state.QueryNode("Transitions");
+                if (transitions == null)
+                    continue;
                 Tuple<string, string> path = FindMergebleTransitions(transitions);
                 while (path != null)
                 {
@@ -280,6 +282,8 @@ namespace Zalnovel.Tools.HCL
             // Соберем переходы, использующие одно или другое состояние
             foreach (var oldState in states.Nodes)
             {
+                if (oldState.QueryNode("Transitions") == null)
+                    continue;
                 foreach (var oldStateLink in oldState.QueryNode("Transitions").Nodes)
                 {
                     if (oldStateLink.KeyValue == s1.Key)
@@ -537,7 +541,6 @@ namespace Zalnovel.Tools.HCL
                     {
                         Console.WriteLine("[AI] Разделение обработчика по линии Send/Receive : " + h.Key);
                         h3.Add(h);
-                        ++count;
                     }
                 }
             }
@@ -563,7 +566,6 @@ namespace Zalnovel.Tools.HCL
                     {
                         Console.WriteLine("[AI] Упрощение обработчика : " + h.Key);
                         h3.Add(h);
-                        ++count;
                     }
                 }
             }

@@ -437,7 +437,7 @@ namespace Zalnovel.Tools.HCL
       {
         if (sections[idx].Activator.Key != sections[0].Activator.Key)
           return false;
-        if (!CompareTrees(sections[0].Reaction, sections[1].Reaction))
+        if (!CompareTrees(sections[0].Reaction, sections[idx].Reaction))
           return false;
       }
 
@@ -628,7 +628,7 @@ namespace Zalnovel.Tools.HCL
         }
         else if (sections[idx].Activator.Nodes[0].Key != sections[0].Activator.Nodes[0].Key)
           return false; // each section must test the same argument
-        if (!CompareTrees(sections[0].Reaction, sections[1].Reaction))
+        if (!CompareTrees(sections[0].Reaction, sections[idx].Reaction))
           return false;
       }
 
@@ -769,10 +769,8 @@ namespace Zalnovel.Tools.HCL
       foreach (MetaTextLine l1 in r1)
       {
         MetaTextLine l2 = Find(r2, l1.Key);
-        if (l2 == null)
+        if (l2 == null || !CompareTrees(l1, l2))
           return false;
-
-        return CompareTrees(l1, l2);
       }
 
       return true;
@@ -783,10 +781,8 @@ namespace Zalnovel.Tools.HCL
       foreach (MetaTextLine l3 in l1.Nodes)
       {
         MetaTextLine l4 = l2.QueryNode(l3.Key);
-        if (l4 == null)
+        if (l4 == null || !CompareTrees(l3, l4))
           return false;
-
-        return CompareTrees(l3, l4);
       }
 
       return true;

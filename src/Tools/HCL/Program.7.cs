@@ -579,7 +579,7 @@ namespace Zalnovel.Tools.HCL
 
                 if (newSection.Nodes.Count == 0)
                 {
-                    newSection.AddChildren(section.QueryNode("Default"));
+                    newSection.AddChildren(section.QueryNode("Default").Clone());
                 }
             }
 

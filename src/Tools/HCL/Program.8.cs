@@ -100,7 +100,7 @@ namespace Zalnovel.Tools.HCL
         /// <summary>
         /// Cross-checks transition handlers against FHandlers in both directions: a transition
         /// naming an unknown handler is an error, and so is a defined handler that no transition
-        /// uses.
+        /// of any machine in the file uses.
         /// </summary>
         static void ValidateStateMachine(MetaTextLine line)
         {
@@ -121,9 +121,11 @@ namespace Zalnovel.Tools.HCL
 
             foreach (MetaTextLine state in states.Nodes)
             {
-                // Each state is expected to have a Transitions section, whose children are the
-                // individual transitions.
+                // The children of a state's Transitions section are the individual transitions; an
+                // end state may have no such section.
                 MetaTextLine transitions = state.QueryNode("Transitions");
+                if (transitions == null)
+                    continue;
 
                 foreach (MetaTextLine tran in transitions.Nodes)
                 {
@@ -147,7 +149,7 @@ namespace Zalnovel.Tools.HCL
 
             foreach (KeyValuePair<string, MetaTextLine> kvp in FHandlers)
             {
-                if (!ss.Contains(kvp.Key))
+                if (!ss.Contains(kvp.Key) && !line.Parent.Nodes.Exists(m => m.CheckOnTree(x => x.Key == "Handler" && x.KeyValue == kvp.Key)))
                 {
                     RegisterError("E0020004 Такой обработчик не привязан к переходам " + kvp.Key);
                     // Besides the error, the name is queued in FHandlersToDelete so later
@@ -784,19 +786,21 @@ namespace Zalnovel.Tools.HCL
         /// <summary>
         /// Replaces each Try/Except pair among a node's children with the chain built by
         /// InstrumentTry, appended at the end, and recurses into all children, including the new
-        /// chain.
+        /// chains.
         /// </summary>
         static void ExpandTryExcept(string root, MetaTextLine line)
         {
             MetaTextLine tr = line.QueryNode("Try");
             MetaTextLine cat = line.QueryNode("Except");
 
-            if (tr != null)
+            while (tr != null)
             {
                 MetaTextLine x = InstrumentTry(root, tr, cat);
                 line.RemoveNode(tr);
                 line.RemoveNode(cat);
                 line.AddChildren(x);
+                tr = line.QueryNode("Try");
+                cat = line.QueryNode("Except");
             }
 
             foreach (MetaTextLine n in line.Nodes)
@@ -923,12 +927,18 @@ namespace Zalnovel.Tools.HCL
                 {
                     // Expects "foreach (x in [..])". The loop variable is everything before the
                     // first occurrence of " in ", and the list after it is split by
-                    // MetaText.ParseArray.
+                    // MetaText.ParseArray. Without " in " an error is registered and the step is
+                    // skipped.
                     string p = kv.Substring(7).Trim();
                     if (p.StartsWith("(") && p.EndsWith(")"))
                         p = p.Substring(1, p.Length - 2);
 
                     int i = p.IndexOf(" in ");
+                    if (i < 0)
+                    {
+                        RegisterError("Неверный формат foreach: " + kv);
+                        continue;
+                    }
                     string pp = p.Substring(0, i).Trim();
                     string pv = p.Substring(i + 4).Trim();
 
@@ -957,6 +967,11 @@ namespace Zalnovel.Tools.HCL
                     // Template children are instrumented into the chain instead of being inserted
                     // into the tree.
                     MetaTextLine n1 = MetaTextParser.ParseFile(root + Path.DirectorySeparatorChar + "Templates" + Path.DirectorySeparatorChar + name + ".utx");
+                    if (n1 == null)
+                    {
+                        RegisterError("Неизвестная процедура: " + name + ", line: " + n.Value);
+                        continue;
+                    }
 
                     MetaTextLine t = n1.QueryNode("Procedure");
                     if (t != null)
@@ -1026,7 +1041,7 @@ namespace Zalnovel.Tools.HCL
                 {
                     Console.WriteLine("[WARNING] Проблема доступа к файлу: " + s);
                     System.Threading.Thread.Sleep(800);
-                    LongFile.Copy(s, d);
+                    LongFile.Copy(s, d, true);
                 }
 
                 if (s1.ToLower() == "module.utx")
@@ -1140,14 +1155,11 @@ namespace Zalnovel.Tools.HCL
 
                 if (process.Start())
                 {
-                    while (!process.HasExited)
-                    {
-                        // ReadToEnd returns only when the child closes its output, so the loop
-                        // normally finishes after one read, with the packer's output echoed as it
-                        // ends.
-                        string s = process.StandardOutput.ReadToEnd();
-                        Console.Write(s);
-                    }
+                    // ReadToEnd returns only when the child closes its output, so the packer's
+                    // output is echoed as it ends.
+                    string s = process.StandardOutput.ReadToEnd();
+                    Console.Write(s);
+                    process.WaitForExit();
                 }
 
                 // 0 when no error was registered and 1 otherwise; the packer's own exit code is

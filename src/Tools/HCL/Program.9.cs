@@ -249,7 +249,7 @@ namespace Zalnovel.Tools.HCL
           if (templateDoc == null)
           {
             Console.WriteLine("[ERROR] Template file {0} is malformed!", instance.KeyValue + ".utx");
-            return;
+            continue;
           }
           // Создаем словарь для свойств инстанции
           var properties = new Dictionary<string, string>();
@@ -273,7 +273,7 @@ namespace Zalnovel.Tools.HCL
           if (nodes == null)
           {
             Console.WriteLine("[ERROR] Could not find Instances section in scheme template {0}!", instance.KeyValue + ".utx");
-            return;
+            continue;
           }
 
           Refactor.UpdateProcedureBody(nodes, properties);
@@ -284,7 +284,7 @@ namespace Zalnovel.Tools.HCL
           if (links == null)
           {
             Console.WriteLine("[ERROR] Could not find Links section in scheme template {0}!", instance.KeyValue + ".utx");
-            return;
+            continue;
           }
 
           Refactor.UpdateProcedureBody(links, properties);
@@ -608,6 +608,7 @@ namespace Zalnovel.Tools.HCL
     {
       FTransactionOpened = false;
       FTransaction.Clear();
+      Assigned = FAssignedStored;
     }
   }
 

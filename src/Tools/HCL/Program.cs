@@ -56,7 +56,7 @@ namespace Zalnovel.Tools.HCL {
                     Console.WriteLine("[FATAL] " + e);
                     Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
                     Thread.Sleep(1000);
-                    LongFile.Copy(file, obj + Path.DirectorySeparatorChar + Path.GetFileName(file));
+                    LongFile.Copy(file, obj + Path.DirectorySeparatorChar + Path.GetFileName(file), true);
                 }
             }
             var handlers = MetaTextParser.ParseFile(root + Path.DirectorySeparatorChar + "handlers.utx", null);
@@ -418,7 +418,7 @@ namespace Zalnovel.Tools.HCL {
                     Console.WriteLine("[FATAL] " + e);
                     Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
                     Thread.Sleep(1000);
-                    LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file));
+                    LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file), true);
                 }
             }
             files = Directory.GetFiles(root, "*.href");
@@ -430,7 +430,7 @@ namespace Zalnovel.Tools.HCL {
                     Console.WriteLine("[FATAL] " + e);
                     Console.WriteLine("[HCL] Ожидаем 1 секунду и повторяем попытку");
                     Thread.Sleep(1000);
-                    LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file));
+                    LongFile.Copy(file, target + Path.DirectorySeparatorChar + Path.GetFileName(file), true);
                 }
             }
         }
@@ -553,7 +553,7 @@ namespace Zalnovel.Tools.HCL {
                 }
                 hashSet.IntersectWith(nodes[i].GetChildKeyNames());
             }
-            var metaTextLine = new MetaTextLine(0, nodes[0].Key, "");
+            var metaTextLine = new MetaTextLine(0, nodes[0].Key, nodes[0].KeyValue);
             foreach (var key in hashSet) {
                 var list = new List<MetaTextLine>();
                 for (var j = 0; j < nodes.Count; j++) {
