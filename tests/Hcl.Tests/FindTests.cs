@@ -55,5 +55,19 @@ namespace Hcl.Tests
     }
 
     #endregion
+
+    #region HNext code
+
+    [Theory]
+    // f01 Len2, GenerateGetArgument: the computed length is stored in the register it is looked up in
+    [InlineData("f01", "-hnext", "handlers.hasm", "  length\n  peek\t$02\n", "  length\n  peek\t$03\n")]
+    // f25 Rng4, GenerateRangeCheck: the second range of <M:(..,0),(100,..)> reads the checked value again
+    [InlineData("f25", "-hnext", "handlers.hasm", "  cjump\tlrs00\n  push\t$02\n  lds\t100\n", "  cjump\tlrs00\n  lds\t100\n")]
+    public void CodegenFindsAreMended(string slip, string flag, string file, string expected, string unexpected)
+    {
+      SlipTests.Check(slip, flag, file, expected, unexpected);
+    }
+
+    #endregion
   }
 }
