@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using Zalnovel.Core;
 using Zalnovel.Model;
@@ -642,7 +641,7 @@ namespace Zalnovel.Tools.HCL
             
             var send = line.QueryNode("Send");
             var invoke = line.QueryNode("Invoke");
-            if (invoke != null && invoke.Nodes.Exists(n => !new[] {"Await", "Send", "Raise", "Invoke", "Set", "Select"}.Contains(n.Key)))
+            if (invoke != null && invoke.Nodes.Exists(n => !FReplyParts.Contains(n.Key)))
             {
                 var awaitcondition = invoke.QueryNode("Await");
                 var sends = invoke.QueryNode("Send");
@@ -752,7 +751,7 @@ namespace Zalnovel.Tools.HCL
                 {
                     var awaitcondition = send.QueryNode("Await");
                     // A Send that holds nothing but the parts below is left as it is.
-                    if (awaitcondition!= null && send.Nodes.Exists(n => !new[] {"Await", "Send", "Raise", "Invoke", "Set", "Select"}.Contains(n.Key)))
+                    if (awaitcondition!= null && send.Nodes.Exists(n => !FReplyParts.Contains(n.Key)))
                     {
 
                         var sends = send.QueryNode("Send");

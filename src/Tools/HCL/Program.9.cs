@@ -165,6 +165,8 @@ namespace Zalnovel.Tools.HCL
     #endregion
 
     private static readonly List<string> FHandlersToDelete = new List<string>();
+    // The parts that ExpandAsync and ExpandAwait detach from an Invoke or a Send into the reply rule.
+    private static readonly HashSet<string> FReplyParts = new HashSet<string> {"Await", "Send", "Raise", "Invoke", "Set", "Select"};
     private static int FGeneratedHandlersCount = 0;
 
     #region Injections
