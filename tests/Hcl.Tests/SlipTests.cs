@@ -8,7 +8,7 @@ namespace Hcl.Tests
   /// </summary>
   public class SlipTests
   {
-    #region Program.8.cs, Program.2.cs, HNextGenerator.cs (s01-s09)
+    #region Program.Run.cs, Program.CodeGenPreparation.cs, HNextGenerator.cs (s01-s09)
 
     [Theory]
     // s01 Chain, ExpandCall: every sibling Call is expanded, not only the last
@@ -36,7 +36,7 @@ namespace Hcl.Tests
 
     #endregion
 
-    #region Program+Things.cs, Program.5.cs (s10-s15)
+    #region Program.HandlerChains.cs, Program.Mappings.cs (s10-s15)
 
     [Theory]
     // s10 Three: TryDisjoinCommonPart3Parts returns handler3 (Hlr2) with the others
@@ -58,7 +58,7 @@ namespace Hcl.Tests
 
     #endregion
 
-    #region Program.3.cs, Program.6.cs (s16-s24)
+    #region Program.Expansion.cs, Program.SendReceiveSplit.cs (s16-s24)
 
     [Theory]
     // s16 Pick, FixMultilineLambdaSelector: the merged selector keeps its parent, so the .dsl template applies
