@@ -70,8 +70,8 @@ namespace Zalnovel.Tools.HCL {
             var references = root + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." +
                 Path.DirectorySeparatorChar + "references";
             if (!bGenerateAsm) {
-                var bGeneratePafCode = handlers.QueryNode(machineName) ?? (handlers.Nodes.Count > 1 ? handlers.Nodes[1] : null);
-                if (bGeneratePafCode != null && bGeneratePafCode.KeyValue == "1") {
+                var machineSection = handlers.QueryNode(machineName) ?? (handlers.Nodes.Count > 1 ? handlers.Nodes[1] : null);
+                if (machineSection != null && machineSection.KeyValue == "1") {
                     bGenerateAsm = true;
                 }
             }
@@ -294,7 +294,7 @@ namespace Zalnovel.Tools.HCL {
                     if (FMaxUsedRegister < FDistributor.MaxAvailable) {
                         FVariables.Clear();
                         FMaxUsedRegister++;
-                        FVariables.Add("$Z", FDistributor.GetRegister(FMaxUsedRegister));
+                        FVariables.Add(H.Registers.Self, FDistributor.GetRegister(FMaxUsedRegister));
                         RunOnAllHandlers(handlers, RenameVariables);
                     }
                     var text = $"function HlrUnitLoad\n  pop\t#{FMaxUsedRegister:D2}\n  end\n";
@@ -305,30 +305,29 @@ namespace Zalnovel.Tools.HCL {
                     if (FNeedRegisterForActivator) {
                         FMaxUsedRegister++;
                     }
-                    var migCodeObjects = new Dictionary<string, string>();
+                    var handlerByCode = new Dictionary<string, string>();
                     var duplicates = new Dictionary<string, string>();
                     foreach (var handler in main.Nodes) {
                         var code = hNextGenerator.ConvertHandler(handler);
-                        if (migCodeObjects.TryGetValue(code, out var code2)) {
-                            duplicates.Add(handler.Key, code2);
+                        if (handlerByCode.TryGetValue(code, out var sameAsHandler)) {
+                            duplicates.Add(handler.Key, sameAsHandler);
                             continue;
                         }
-                        var functionHeader = "function " + handler.Key + "\n";
-                        text += functionHeader;
+                        text += "function " + handler.Key + "\n";
                         text += code;
-                        migCodeObjects.Add(code, handler.Key);
+                        handlerByCode.Add(code, handler.Key);
                     }
-                    migCodeObjects.Clear();
+                    handlerByCode.Clear();
                     File.WriteAllText(obj + Path.DirectorySeparatorChar + "handlers.hasm", text);
                     File.WriteAllText(obj + Path.DirectorySeparatorChar + "messages.hdef", hNextGenerator.GetMessagesSegment(), Encoding.GetEncoding(1251));
                     GenerateMessagesSegment(obj + Path.DirectorySeparatorChar + "messages.hdef",
                         obj + Path.DirectorySeparatorChar + "messages.segment");
                     FAsmFiles.Insert(0, obj + Path.DirectorySeparatorChar + "handlers.hasm");
                     LongFile.WriteAllBytes(obj + Path.DirectorySeparatorChar + "handlers.htx",
-                        Encoding.GetEncoding(1251).GetBytes(handlers.Serialize("").TrimStart(Array.Empty<char>())));
-                    var text5 = references + Path.DirectorySeparatorChar + "system.def";
-                    if (File.Exists(text5)) {
-                        FAsmFiles.Add(text5);
+                        Encoding.GetEncoding(1251).GetBytes(handlers.Serialize("").TrimStart()));
+                    var systemDef = references + Path.DirectorySeparatorChar + "system.def";
+                    if (File.Exists(systemDef)) {
+                        FAsmFiles.Add(systemDef);
                     }
                     GenerateCodeSegment(FAsmFiles, obj + Path.DirectorySeparatorChar);
                     FAsmFiles.Clear();
@@ -345,27 +344,27 @@ namespace Zalnovel.Tools.HCL {
                         if (!duplicates.TryGetValue(handler.Key, out var value)) {
                             value = handler.Key;
                         }
-                        var metaTextLine2 = tree.QueryNode(value);
-                        if (metaTextLine2 != null) {
+                        var codeOffset = tree.QueryNode(value);
+                        if (codeOffset != null) {
                             handler.Nodes.Clear();
-                            handler.AddChildren<string>(0.ToString(), metaTextLine2.KeyValue);
+                            handler.AddChildren("0", codeOffset.KeyValue);
                         }
                     }
-                    var metaTextLine3 = machine.QueryNode("Options");
-                    metaTextLine3.KeyValue = "1";
-                    metaTextLine3.AddChildren<int>("Registers", FMaxUsedRegister + 1);
+                    var options = machine.QueryNode("Options");
+                    options.KeyValue = "1";
+                    options.AddChildren("Registers", FMaxUsedRegister + 1);
                 }
-                var text4 = machineCfg.Serialize("").TrimStart(Array.Empty<char>());
+                var machineText = machineCfg.Serialize("").TrimStart();
                 LongFile.WriteAllBytes(obj + Path.DirectorySeparatorChar + machineName + ".utx",
-                    Encoding.GetEncoding(1251).GetBytes(text4));
+                    Encoding.GetEncoding(1251).GetBytes(machineText));
             }
-            var text2 = handlers.Serialize("").TrimStart(Array.Empty<char>());
+            var serialized = handlers.Serialize("").TrimStart();
             LongFile.WriteAllBytes(obj + Path.DirectorySeparatorChar + "handlers.utx",
-                Encoding.GetEncoding(1251).GetBytes(text2));
+                Encoding.GetEncoding(1251).GetBytes(serialized));
             if (FHclMappings.NodesCount > 0) {
-                text2 = "<root>: Kernel/DFS/" + machineName + Environment.NewLine +
-                    FHclTransforms.Serialize("").TrimStart(Array.Empty<char>());
-                LongFile.WriteAllBytes(obj + Path.DirectorySeparatorChar + "hcl.dfs.utx", Encoding.GetEncoding(1251).GetBytes(text2));
+                serialized = "<root>: Kernel/DFS/" + machineName + Environment.NewLine +
+                    FHclTransforms.Serialize("").TrimStart();
+                LongFile.WriteAllBytes(obj + Path.DirectorySeparatorChar + "hcl.dfs.utx", Encoding.GetEncoding(1251).GetBytes(serialized));
             }
             if (bGenerateAsm) {
                 if (FAsmFiles.Count > 0) {
@@ -376,26 +375,26 @@ namespace Zalnovel.Tools.HCL {
                             "include" + Path.DirectorySeparatorChar + "system.def", true);
                     }
                 }
-                var metaTextLine = MetaTextParser.ParseFile(obj + Path.DirectorySeparatorChar + "module.utx", Terminator.Instance);
-                var metaTextLine4 = metaTextLine.QueryNode(machineName);
-                if (metaTextLine4 != null) {
-                    var metaTextLine5 = metaTextLine4.AddChildren<string>("Segments", "");
-                    var value2 = LoadSegment(obj + Path.DirectorySeparatorChar + "code.segment");
-                    var value3 = LoadSegment(obj + Path.DirectorySeparatorChar + "data.segment");
-                    var value4 = LoadSegment(obj + Path.DirectorySeparatorChar + "messages.segment");
-                    if (!string.IsNullOrEmpty(value2)) {
-                        metaTextLine5.AddChildren<string>("Code", value2);
+                var module = MetaTextParser.ParseFile(obj + Path.DirectorySeparatorChar + "module.utx", Terminator.Instance);
+                var moduleMachine = module.QueryNode(machineName);
+                if (moduleMachine != null) {
+                    var segments = moduleMachine.AddChildren("Segments", "");
+                    var codeSegment = LoadSegment(obj + Path.DirectorySeparatorChar + "code.segment");
+                    var dataSegment = LoadSegment(obj + Path.DirectorySeparatorChar + "data.segment");
+                    var messagesSegment = LoadSegment(obj + Path.DirectorySeparatorChar + "messages.segment");
+                    if (!string.IsNullOrEmpty(codeSegment)) {
+                        segments.AddChildren("Code", codeSegment);
                     }
-                    if (!string.IsNullOrEmpty(value3)) {
-                        metaTextLine5.AddChildren<string>("Data", value3);
+                    if (!string.IsNullOrEmpty(dataSegment)) {
+                        segments.AddChildren("Data", dataSegment);
                     }
-                    if (!string.IsNullOrEmpty(value4)) {
-                        metaTextLine5.AddChildren<string>("Messages", value4);
+                    if (!string.IsNullOrEmpty(messagesSegment)) {
+                        segments.AddChildren("Messages", messagesSegment);
                     }
-                    metaTextLine4.RemoveNode("CodeBase");
+                    moduleMachine.RemoveNode("CodeBase");
                 }
-                var text3 = metaTextLine.Serialize("").TrimStart(Array.Empty<char>());
-                File.WriteAllBytes(obj + Path.DirectorySeparatorChar + "module.utx", Encoding.GetEncoding(1251).GetBytes(text3));
+                var moduleText = module.Serialize("").TrimStart();
+                File.WriteAllBytes(obj + Path.DirectorySeparatorChar + "module.utx", Encoding.GetEncoding(1251).GetBytes(moduleText));
                 CopyLibraryFiles(obj, root + Path.DirectorySeparatorChar + ".." + Path.DirectorySeparatorChar + ".." +
                     Path.DirectorySeparatorChar + "include");
             }
@@ -436,20 +435,20 @@ namespace Zalnovel.Tools.HCL {
         }
 
         static void CompileHNextCode(string root, string obj, string machineName, string references) {
-            var metaTextLine = MetaTextParser.ParseFile(obj + Path.DirectorySeparatorChar + "module.utx", Terminator.Instance);
-            var metaTextLine2 = metaTextLine.QueryNode(machineName);
-            var metaTextLine3 = metaTextLine2?.QueryNode("CodeBase");
-            if (metaTextLine3 == null) {
+            var module = MetaTextParser.ParseFile(obj + Path.DirectorySeparatorChar + "module.utx", Terminator.Instance);
+            var machine = module.QueryNode(machineName);
+            var codeBase = machine?.QueryNode("CodeBase");
+            if (codeBase == null) {
                 return;
             }
-            for (var j = 0; j < metaTextLine3.NodesCount; j++) {
-                Console.WriteLine($"Компиляция: {metaTextLine3.Nodes[j].Key}");
-                var fn = Path.GetFileNameWithoutExtension(metaTextLine3.Nodes[j].Key);
-                var text = obj + Path.DirectorySeparatorChar + fn + ".object";
-                Compile(root + Path.DirectorySeparatorChar + metaTextLine3.Nodes[j].Key, text, references);
-                var text2 = obj + Path.DirectorySeparatorChar + fn + ".hasm";
-                Generate(text, GetLibraries(obj, root), text2);
-                FAsmFiles.Add(text2);
+            for (var j = 0; j < codeBase.NodesCount; j++) {
+                Console.WriteLine($"Компиляция: {codeBase.Nodes[j].Key}");
+                var fn = Path.GetFileNameWithoutExtension(codeBase.Nodes[j].Key);
+                var objectFile = obj + Path.DirectorySeparatorChar + fn + ".object";
+                Compile(root + Path.DirectorySeparatorChar + codeBase.Nodes[j].Key, objectFile, references);
+                var asmFile = obj + Path.DirectorySeparatorChar + fn + ".hasm";
+                Generate(objectFile, GetLibraries(obj, root), asmFile);
+                FAsmFiles.Add(asmFile);
             }
         }
 
@@ -482,23 +481,23 @@ namespace Zalnovel.Tools.HCL {
                 if (node.Key == "Default") {
                     continue;
                 }
-                var y = H.FindActivatorNodesInSection(node);
-                if (y == null) {
+                var activators = H.FindActivatorNodesInSection(node);
+                if (activators == null) {
                     return;
                 }
-                if (y.Count > 1) {
+                if (activators.Count > 1) {
                     return;
                 }
-                if (y.Count == 0) {
+                if (activators.Count == 0) {
                     bHasMandatory = true;
                     continue;
                 }
-                if (y[0].Nodes.Count == 0) {
+                if (activators[0].Nodes.Count == 0) {
                     bHasMandatory = true;
                 }
                 if (string.IsNullOrEmpty(name)) {
-                    name = y[0].Key;
-                } else if (name != y[0].Key) {
+                    name = activators[0].Key;
+                } else if (name != activators[0].Key) {
                     return;
                 }
             }
@@ -510,25 +509,25 @@ namespace Zalnovel.Tools.HCL {
                 return;
             }
             foreach (var node in verify.Nodes) {
-                var metaTextLine4 = node.QueryNode("Store");
-                if (metaTextLine4 == null) {
+                var store = node.QueryNode("Store");
+                if (store == null) {
                     return;
                 }
-                stores.Add(metaTextLine4);
+                stores.Add(store);
             }
-            var metaTextLine5 = Intersect(stores);
-            if (metaTextLine5 == null) {
+            var common = Intersect(stores);
+            if (common == null) {
                 return;
             }
-            if (metaTextLine5.KeyValue == "1") {
+            if (common.KeyValue == "1") {
                 for (var j = 0; j < stores.Count; j++) {
                     stores[j].KeyValue = "";
                 }
             }
-            var metaTextLine6 = handler.QueryOrCreateNode("Store");
-            metaTextLine6.KeyValue = metaTextLine5.KeyValue;
-            foreach (var entry in metaTextLine5.Nodes) {
-                metaTextLine6.AddChildren(entry.Clone());
+            var unified = handler.QueryOrCreateNode("Store");
+            unified.KeyValue = common.KeyValue;
+            foreach (var entry in common.Nodes) {
+                unified.AddChildren(entry.Clone());
                 foreach (var store in stores) {
                     store.RemoveNode(entry.Key);
                 }
@@ -542,8 +541,8 @@ namespace Zalnovel.Tools.HCL {
                 case 1:
                     return nodes[0].Clone();
             }
-            var hashSet = new HashSet<string>();
-            hashSet.UnionWith(nodes[0].GetChildKeyNames());
+            var commonKeys = new HashSet<string>();
+            commonKeys.UnionWith(nodes[0].GetChildKeyNames());
             for (var i = 1; i < nodes.Count; i++) {
                 if (nodes[0].Key != nodes[i].Key) {
                     return null;
@@ -551,10 +550,10 @@ namespace Zalnovel.Tools.HCL {
                 if (nodes[0].KeyValue != nodes[i].KeyValue) {
                     return null;
                 }
-                hashSet.IntersectWith(nodes[i].GetChildKeyNames());
+                commonKeys.IntersectWith(nodes[i].GetChildKeyNames());
             }
-            var metaTextLine = new MetaTextLine(0, nodes[0].Key, nodes[0].KeyValue);
-            foreach (var key in hashSet) {
+            var result = new MetaTextLine(0, nodes[0].Key, nodes[0].KeyValue);
+            foreach (var key in commonKeys) {
                 var list = new List<MetaTextLine>();
                 for (var j = 0; j < nodes.Count; j++) {
                     list.Add(nodes[j].QueryNode(key));
@@ -562,9 +561,9 @@ namespace Zalnovel.Tools.HCL {
                 if (!MetaTextLine.IsEqual(list)) {
                     return null;
                 }
-                metaTextLine.AddChildren(list[0].Clone());
+                result.AddChildren(list[0].Clone());
             }
-            return metaTextLine;
+            return result;
         }
     }
 
