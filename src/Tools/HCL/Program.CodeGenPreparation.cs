@@ -360,7 +360,7 @@ namespace Zalnovel.Tools.HCL
                 l.KeyValue = "\"" + machine + "\"";
             if (l.KeyValue.StartsWith("$") && IsHexConstant(l.KeyValue.Substring(1)))
                 l.KeyValue = "{" + MakeHexArray(l.KeyValue.Substring(1)) + "}";
-            l.InvokeOnNodes<string>(ProcessMetaVariables, machine);
+            l.InvokeOnNodes(ProcessMetaVariables, machine);
         }
 
         [Obsolete("Platform.Hex")]

@@ -285,7 +285,7 @@ namespace Zalnovel.Tools.HCL
             {
                 if(CanStandartizeSection(section))
                 {
-                    var newSection = section.AddChildren<string>(activator, "0");
+                    var newSection = section.AddChildren(activator, "0");
 
                     var forRemove = new List<MetaTextLine>();
 
@@ -296,7 +296,7 @@ namespace Zalnovel.Tools.HCL
                             // Substring(11) drops the 11-character ?activator. prefix. Only the
                             // key and value are copied, which loses nothing because
                             // CanStandartizeSection admits only childless conditions.
-                            newSection.AddChildren<string>(node.Key.Substring(11), node.KeyValue);
+                            newSection.AddChildren(node.Key.Substring(11), node.KeyValue);
                             forRemove.Add(node);
                         }
                     }
@@ -739,8 +739,8 @@ namespace Zalnovel.Tools.HCL
                             // H.Registers.Self, carrying Kernel.Shift = 1.
                             if (string.IsNullOrEmpty(send.KeyValue))
                             {
-                                var nss = send.AddChildren<string>(Refactor.QueryNextSectionIndex(send), H.Registers.Self);
-                                nss.AddChildren<string>("Kernel.Shift", "1");
+                                var nss = send.AddChildren(Refactor.QueryNextSectionIndex(send), H.Registers.Self);
+                                nss.AddChildren("Kernel.Shift", "1");
                             }
                             else
                             {
@@ -748,10 +748,10 @@ namespace Zalnovel.Tools.HCL
                                 // empty Send, and a second target, 02 = H.Registers.Self with
                                 // Kernel.Shift = 1, is added beside it.
                                 v.RemoveNode(send);
-                                var nss = v.AddChildren<string>("Send", "");
+                                var nss = v.AddChildren("Send", "");
                                 send.Key = "01";
                                 nss.AddChildren(send);
-                                nss.AddChildren<string>("02", H.Registers.Self).AddChildren<string>("Kernel.Shift", "1");
+                                nss.AddChildren("02", H.Registers.Self).AddChildren("Kernel.Shift", "1");
                             }
                         }
                         else
@@ -764,11 +764,11 @@ namespace Zalnovel.Tools.HCL
                                 // This branch is reached with Raise present, since reaction was
                                 // non-null while Send is absent; Kernel.Shift = 1 is added to that
                                 // Raise.
-                                send.AddChildren<string>("Kernel.Shift", "1");
+                                send.AddChildren("Kernel.Shift", "1");
                             }
                             else
                             {
-                                v.AddChildren<string>("Raise", "").AddChildren<string>("Kernel.Shift", "1");
+                                v.AddChildren("Raise", "").AddChildren("Kernel.Shift", "1");
                             }
                         }
                     }
@@ -784,7 +784,7 @@ namespace Zalnovel.Tools.HCL
                     {
                         // создается raise
 
-                        v.AddChildren<string>("Raise", "").AddChildren<string>("Kernel.Shift", "1");
+                        v.AddChildren("Raise", "").AddChildren("Kernel.Shift", "1");
                     }
                 }
             }
@@ -798,7 +798,7 @@ namespace Zalnovel.Tools.HCL
                 // looks up handler.Key, which the machine still names because rewiring happens
                 // further down.
                 if (!IsVerifySectionsBalanced(verify, handler.Key, machine))
-                    verify.AddChildren<string>("Default", "").AddChildren<string>("Raise", "").AddChildren<int>("Kernel.Shift", 1);
+                    verify.AddChildren("Default", "").AddChildren("Raise", "").AddChildren<int>("Kernel.Shift", 1);
             }
 
 
@@ -990,19 +990,19 @@ namespace Zalnovel.Tools.HCL
 
                 // изменяем переходы с этого обработчика так, чтобы они через одно состояоиниие завершали связь
 
-                var newSt = states.AddChildren<string>(newGen, "");
-                newSt.AddChildren<string>("IsEndState", "False");
-                var trans = newSt.AddChildren<string>("Transitions", "1");
+                var newSt = states.AddChildren(newGen, "");
+                newSt.AddChildren("IsEndState", "False");
+                var trans = newSt.AddChildren("Transitions", "1");
 
                 foreach (var re in activators)
                 {
-                    var rnext = trans.AddChildren<string>(re, oldSt);
-                    rnext.AddChildren<string>("Handler", handler2);
+                    var rnext = trans.AddChildren(re, oldSt);
+                    rnext.AddChildren("Handler", handler2);
                 }
 
                 // ставим возврат в состояние
 
-                trans.AddChildren<string>("Kernel.Shift", oldSt);
+                trans.AddChildren("Kernel.Shift", oldSt);
             }
         }
 
@@ -1038,17 +1038,17 @@ namespace Zalnovel.Tools.HCL
                     transition.QueryNode("Handler").KeyValue = header;
 
                     // create newst
-                    var newSt = states.AddChildren<string>(newGen, "");
-                    newSt.AddChildren<string>("IsEndState", "False");
-                    var trans = newSt.AddChildren<string>("Transitions", "1");
+                    var newSt = states.AddChildren(newGen, "");
+                    newSt.AddChildren("IsEndState", "False");
+                    var trans = newSt.AddChildren("Transitions", "1");
                     foreach (var re in commonActivators)
-                        trans.AddChildren<string>(re, oldSt).AddChildren<string>("Handler", common);
+                        trans.AddChildren(re, oldSt).AddChildren("Handler", common);
 
-                    trans.AddChildren<string>("Kernel.Shift", oldSt);
+                    trans.AddChildren("Kernel.Shift", oldSt);
 
                     foreach (var re in customActivators)
                     {
-                        trans.AddChildren<string>(re, newGen).AddChildren<string>("Handler", custom);
+                        trans.AddChildren(re, newGen).AddChildren("Handler", custom);
                     }
                 }
 
@@ -1089,24 +1089,24 @@ namespace Zalnovel.Tools.HCL
                     transition.QueryNode("Handler").KeyValue = header;
 
                     // create newst
-                    var newSt = states.AddChildren<string>(newGen, "");
-                    newSt.AddChildren<string>("IsEndState", "False");
-                    var trans = newSt.AddChildren<string>("Transitions", "1");
+                    var newSt = states.AddChildren(newGen, "");
+                    newSt.AddChildren("IsEndState", "False");
+                    var trans = newSt.AddChildren("Transitions", "1");
                     foreach (var re in commonActivators)
-                        trans.AddChildren<string>(re, oldSt).AddChildren<string>("Handler", common);
+                        trans.AddChildren(re, oldSt).AddChildren("Handler", common);
 
-                    trans.AddChildren<string>("Kernel.Shift", oldSt);
+                    trans.AddChildren("Kernel.Shift", oldSt);
 
                     // Вместо одного для нового и для custom2  шага - два при общем 
 
                     foreach (var re in customActivators1)
                     {
-                        trans.AddChildren<string>(re, newGen).AddChildren<string>("Handler", custom1);
+                        trans.AddChildren(re, newGen).AddChildren("Handler", custom1);
                     }
 
                     foreach (var re in customActivators2)
                     {
-                        trans.AddChildren<string>(re, newGen).AddChildren<string>("Handler", custom2);
+                        trans.AddChildren(re, newGen).AddChildren("Handler", custom2);
                     }
                 }
 
@@ -1187,11 +1187,11 @@ namespace Zalnovel.Tools.HCL
                 // X = 2, or no X at all, yield X = 0.
                 var list = DetectGenerations(c, verify);
                 if (list.Count != 1)
-                    section.AddChildren<string>(c, "0");
+                    section.AddChildren(c, "0");
                 else
                 {
                     foreach (var item in list)
-                        section.AddChildren<string>(c, item);
+                        section.AddChildren(c, item);
                 }
             }
 

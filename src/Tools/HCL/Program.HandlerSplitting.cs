@@ -72,8 +72,8 @@ namespace Zalnovel.Tools.HCL
         private static void RemoveReceive(MetaTextLine h, MetaTextLine handlers, MetaTextLine states, MetaTextLine state, MetaTextLine transition)
         {
             var state14_ = states.AddChildren(NewState(), "");
-            var transitions14_ = state14_.AddChildren<string>("Transitions", "1");
-            state14_.AddChildren<string>("IsEndState", "False");
+            var transitions14_ = state14_.AddChildren("Transitions", "1");
+            state14_.AddChildren("IsEndState", "False");
 
             var reactions = h.QueryNode("Verify");
 
@@ -91,17 +91,17 @@ namespace Zalnovel.Tools.HCL
                         if (receive != null)
                         {
                             var state19_ = states.AddChildren(NewState(), "");
-                            state19_.AddChildren<string>("IsEndState", "False");
+                            state19_.AddChildren("IsEndState", "False");
 
                             var hn = MakeHandlerFromReceive(handlers, receive);
 
                             transitions14_.AddChildren($"Kernel.Pulse{idx:D2}", state19_.Key);
-                            var transitions19_ = state19_.AddChildren<string>("Transitions", "1");
+                            var transitions19_ = state19_.AddChildren("Transitions", "1");
 
                             var activators = FindHandlerActivators(handlers.QueryNode(hn));
                             foreach (var activator in activators)
                             {
-                                transitions19_.AddChildren(activator, transition.KeyValue).AddChildren<string>("Handler", hn);
+                                transitions19_.AddChildren(activator, transition.KeyValue).AddChildren("Handler", hn);
                             }
                         }
                         else needFixup = true;
@@ -111,7 +111,7 @@ namespace Zalnovel.Tools.HCL
                     ++idx;
                 }
 
-                if (needFixup) transitions14_.AddChildren<string>("Kernel.Shift", transition.KeyValue);
+                if (needFixup) transitions14_.AddChildren("Kernel.Shift", transition.KeyValue);
                 transition.KeyValue = state14_.Key;
 
                 transition.QueryNode("Handler").KeyValue = RemoveReceiveSectionsFromHandler(handlers, h);
@@ -145,7 +145,7 @@ namespace Zalnovel.Tools.HCL
                 }
                 else
                 {
-                    reaction.AddChildren<string>("Raise", "").AddChildren<string>("Kernel.Shift", "1");
+                    reaction.AddChildren("Raise", "").AddChildren("Kernel.Shift", "1");
                 }
                 ++idx;
             }
@@ -162,21 +162,21 @@ namespace Zalnovel.Tools.HCL
                     {
                         if (string.IsNullOrEmpty(reaction.KeyValue))
                         {
-                            reaction.AddChildren<string>(Refactor.QueryNextSectionIndex(reaction), H.Registers.Self).AddChildren<string>(msg, "1");
+                            reaction.AddChildren(Refactor.QueryNextSectionIndex(reaction), H.Registers.Self).AddChildren(msg, "1");
                         }
                         else
                         {
                             section.RemoveNode(reaction);
-                            var send = section.AddChildren<string>("Send", "");
+                            var send = section.AddChildren("Send", "");
                             reaction.Key = "01";
                             send.AddChildren(reaction);
-                            send.AddChildren<string>("02", H.Registers.Self).AddChildren<string>(msg, "1");
+                            send.AddChildren("02", H.Registers.Self).AddChildren(msg, "1");
                         }
 
                         break;
                     }
                 case "Raise":
-                    reaction.AddChildren<string>(msg, "1");
+                    reaction.AddChildren(msg, "1");
                     break;
             }
         }
@@ -208,7 +208,7 @@ namespace Zalnovel.Tools.HCL
         private static string MakeHandlerFromReceive(MetaTextLine handlers, MetaTextLine section)
         {
             var newName = QueryNewHandlerName();
-            var newHandler = handlers.AddChildren<string>(newName, "2");
+            var newHandler = handlers.AddChildren(newName, "2");
             var verify = section.Clone();
             verify.Key = "Verify";
             newHandler.AddChildren(verify);
@@ -425,8 +425,8 @@ namespace Zalnovel.Tools.HCL
         private static MetaTextLine ShrinkHandler(MetaTextLine handlers, MetaTextLine handler, string activator)
         {
             MetaTextLine newHandler = handler.KeyValue != "1"
-                ? handlers.AddChildren<string>(QueryNewHandlerName(), "2")
-                : handlers.AddChildren<string>(QueryNewHandlerName(), "1");
+                ? handlers.AddChildren(QueryNewHandlerName(), "2")
+                : handlers.AddChildren(QueryNewHandlerName(), "1");
 
             var newSection = newHandler.AddNode("Verify");
 
@@ -463,8 +463,8 @@ namespace Zalnovel.Tools.HCL
         private static MetaTextLine ShrinkComplexHandler(MetaTextLine handlers, MetaTextLine handler, string activator)
         {
             MetaTextLine newHandler = handler.KeyValue != "1"
-                ? handlers.AddChildren<string>(QueryNewHandlerName(), "2")
-                : handlers.AddChildren<string>(QueryNewHandlerName(), "1");
+                ? handlers.AddChildren(QueryNewHandlerName(), "2")
+                : handlers.AddChildren(QueryNewHandlerName(), "1");
 
             var newSection = newHandler.AddNode("Verify");
 
@@ -504,8 +504,8 @@ namespace Zalnovel.Tools.HCL
         private static MetaTextLine ShrinkHandler(MetaTextLine handlers, MetaTextLine handler, HashSet<string> remove, string activator)
         {
             MetaTextLine newHandler = handler.KeyValue != "1"
-                ? handlers.AddChildren<string>(QueryNewHandlerName(), "2")
-                : handlers.AddChildren<string>(QueryNewHandlerName(), "1");
+                ? handlers.AddChildren(QueryNewHandlerName(), "2")
+                : handlers.AddChildren(QueryNewHandlerName(), "1");
 
             var newSection = newHandler.AddNode("Verify");
 
@@ -547,8 +547,8 @@ namespace Zalnovel.Tools.HCL
         private static MetaTextLine ShrinkHandlerWithDefault(MetaTextLine handlers, MetaTextLine handler, string activator)
         {
             MetaTextLine newHandler = handler.KeyValue != "1"
-                ? handlers.AddChildren<string>(QueryNewHandlerName(), "2")
-                : handlers.AddChildren<string>(QueryNewHandlerName(), "1");
+                ? handlers.AddChildren(QueryNewHandlerName(), "2")
+                : handlers.AddChildren(QueryNewHandlerName(), "1");
 
             var newSection = newHandler.AddNode("Verify");
 
@@ -736,7 +736,7 @@ namespace Zalnovel.Tools.HCL
             foreach (var t in FInjections)
             {
                 var s = t.Item2.QueryNode("Store") ?? t.Item2.AddNode("Store");
-                var var = s.QueryNode(t.Item1) ?? s.AddChildren<string>(t.Item1, $"?{MakeLocalVariableName("ev"+t.Item1)}");
+                var var = s.QueryNode(t.Item1) ?? s.AddChildren(t.Item1, $"?{MakeLocalVariableName("ev"+t.Item1)}");
                 var dst = var.KeyValue;
 
                 t.Item3.Value = Refactor.Replace(t.Item3.Value, $"?event.{t.Item1}", dst);
