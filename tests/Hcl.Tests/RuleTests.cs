@@ -108,7 +108,7 @@ namespace Hcl.Tests
       result.AddRule(new AnswerShortTransform());
       result.AddRule(new SentToTargetTransform());
       result.AddRule(new SentSelfTargetTransform());
-      result.AddRule(new SentSelfTargetTransform2());
+      result.AddRule(new SentSelfRegisterTransform());
       return result;
     }
 

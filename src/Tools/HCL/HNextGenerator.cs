@@ -431,7 +431,7 @@ namespace Zalnovel.Tools.HCL
                                 body = body + Convert(oexpr.KeyValue);
                                 if (!IsVerificator(oexpr.KeyValue))
                                     body = body + "  eq\t2\n";
-                                body = body + $"  njump\tl{FindNextSectionLabelMode2(count, verify, oexpr):D2}\n";
+                                body = body + $"  njump\tl{FindNextDashSectionLabel(count, verify, oexpr):D2}\n";
                                 FStoredBeforeJump = 0;
                                 FBorder = FIndexCopy.Count;
                             }
@@ -577,7 +577,7 @@ namespace Zalnovel.Tools.HCL
             return counter;
         }
 
-        int FindNextSectionLabelMode2(int counter, MetaTextLine verify, MetaTextLine cond)
+        int FindNextDashSectionLabel(int counter, MetaTextLine verify, MetaTextLine cond)
         {
             var known = new Dictionary<string, string>();
             for (var i = 0; (i < cond.Parent.Nodes.Count) && (cond.Parent.Nodes[i] != cond); i++)
@@ -602,7 +602,7 @@ namespace Zalnovel.Tools.HCL
                         if (scn.Key.IsKeyword())
                             continue;
 
-                        inv = IsInvalidated2(scn,known);
+                        inv = IsConditionInvalidated(scn,known);
                         if (inv) break;
                     }
 
@@ -624,7 +624,7 @@ namespace Zalnovel.Tools.HCL
                 new Tuple<string, string>(l.Key, l.KeyValue);
         }
 
-        static bool IsInvalidated2(MetaTextLine l,Dictionary<string,string> known)
+        static bool IsConditionInvalidated(MetaTextLine l,Dictionary<string,string> known)
         {
             var condition = UnpackCondition(l);
             return known.TryGetValue(condition.Item1,out var value) && IsInvalidated(condition.Item2,value);
@@ -1020,8 +1020,8 @@ namespace Zalnovel.Tools.HCL
                             {
                                 if (fncall.Arguments.Count == 2)
                                 {
-                                    var code = "";
-                                    return GenerateRangeCheck(fncall.Arguments[0],fncall.Arguments[1],ref code);
+                                    var register = "";
+                                    return GenerateRangeCheck(fncall.Arguments[0],fncall.Arguments[1],ref register);
                                 }
                                 if (fncall.Arguments.Count == 4)
                                 {

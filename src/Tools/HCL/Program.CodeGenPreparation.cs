@@ -778,10 +778,10 @@ namespace Zalnovel.Tools.HCL
             var store = handler.QueryNode("Store");
             if (store != null)
             {
-                foreach (var var in store.Nodes)
+                foreach (var entry in store.Nodes)
                 {
-                    if (var.Key.Contains(".")) return false;
-                    if (var.Key.Contains("[")) return false;
+                    if (entry.Key.Contains(".")) return false;
+                    if (entry.Key.Contains("[")) return false;
                 }
             }
             return true;
@@ -797,10 +797,10 @@ namespace Zalnovel.Tools.HCL
             var store = handler.QueryNode("Store");
             if (store != null)
             {
-                foreach (var var in store.Nodes)
+                foreach (var entry in store.Nodes)
                 {
-                    if (var.Key.Contains(".")) return false;
-                    if (var.Key.Contains("[")) return false;
+                    if (entry.Key.Contains(".")) return false;
+                    if (entry.Key.Contains("[")) return false;
                 }
             }
             return true;
@@ -901,10 +901,10 @@ namespace Zalnovel.Tools.HCL
 
         private static bool CanBeInlined(string p, MetaTextLine reaction)
         {
-            return (!IsLocalVariableUsedIn2NdLevelBlock(reaction, p));
+            return (!IsLocalVariableUsedInSecondLevelBlock(reaction, p));
         }
 
-        private static bool IsLocalVariableUsedIn2NdLevelBlock(MetaTextLine instr, string variable)
+        private static bool IsLocalVariableUsedInSecondLevelBlock(MetaTextLine instr, string variable)
         {
             var reaction = instr.QueryNode("Send") ?? instr.QueryNode("Raise");
             if (reaction == null)

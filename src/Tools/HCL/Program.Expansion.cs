@@ -1006,18 +1006,18 @@ namespace Zalnovel.Tools.HCL
                     {
                         foreach (var con in cs.Nodes)
                         {
-                            string var;
-                            if (FVariables.TryGetValue("<" + con.Key + ">", out var))
-                                con.AddChildren("Variable", var);
+                            string variable;
+                            if (FVariables.TryGetValue("<" + con.Key + ">", out variable))
+                                con.AddChildren("Variable", variable);
                         }
                     }
                     if (ps != null)
                     {
                         foreach (var p in ps.Nodes)
                         {
-                            string var;
-                            if (FVariables.TryGetValue("<" + p.Key + ">", out var))
-                                p.AddChildren("Variable", var);
+                            string variable;
+                            if (FVariables.TryGetValue("<" + p.Key + ">", out variable))
+                                p.AddChildren("Variable", variable);
                         }
                     }
                     // FixParents runs before serialization, after the new children have been added

@@ -139,11 +139,11 @@ namespace Zalnovel.Tools.HCL
 
             // создаем три цепочки обработчиков
 
-            var handlerEmpty = new MetaTextLine(0, "H : 2") { Key = QueryNewHandlerName() };
-            // handlerEmpty wraps a copy of custom1 as Verify; unlike handler2 and handler3, its
+            var custom1Handler = new MetaTextLine(0, "H : 2") { Key = QueryNewHandlerName() };
+            // custom1Handler wraps a copy of custom1 as Verify; unlike handler2 and handler3, its
             // Receive parts are kept.
-            handlerEmpty.AddChildren(custom1.Clone());
-            handlerEmpty.Nodes[0].Key = "Verify";
+            custom1Handler.AddChildren(custom1.Clone());
+            custom1Handler.Nodes[0].Key = "Verify";
 
 
             // теперь надо сделать ответвления в состояниях на созданные обработчики с учетом проверяемых генераций
@@ -157,16 +157,16 @@ namespace Zalnovel.Tools.HCL
             // ++ создаем цепоцку переходов из состояния новое1 в НОвое2 
 
 
-            MakeLoopAndChainInMachine(machine, h.Key,  handler1.Key, handlerEmpty.Key, handler2.Key, handler3.Key,
+            MakeLoopAndChainInMachine(machine, h.Key,  handler1.Key, custom1Handler.Key, handler2.Key, handler3.Key,
                 Activators1, Activators2, ActivatorsC);
 
             // In the machine wiring above, Activators1 leave the new intermediate state for the
-            // old target through handlerEmpty, while Activators2 and ActivatorsC loop back into
+            // old target through custom1Handler, while Activators2 and ActivatorsC loop back into
             // that state through handler2 and handler3.
             result.Add(handler1);
             result.Add(handler2);
             result.Add(handler3);
-            result.Add(handlerEmpty);
+            result.Add(custom1Handler);
 
             return result;
         }
@@ -518,15 +518,15 @@ namespace Zalnovel.Tools.HCL
                     {
                         // проверяем, если уже есть такие генерации
                         var verii = verifyClone.Clone();
-                        bool exequalCondition;
+                        bool needAdd;
                         // A section equal to one already in the snapshot is skipped. A section
                         // sharing an activator with an earlier non-equal section makes the whole
                         // union fail. Otherwise a copy is added under the next index that
                         // Refactor.QueryNextSectionIndex gives.
-                        if (DetectSectionsConflict(verii, section, out exequalCondition))
+                        if (DetectSectionsConflict(verii, section, out needAdd))
                             return null;
 
-                        if (exequalCondition)
+                        if (needAdd)
                         {
                             var toAdd = section.Clone();
                             toAdd.Key = Refactor.QueryNextSectionIndex(toAppend);
@@ -593,11 +593,11 @@ namespace Zalnovel.Tools.HCL
 
             // проверяем
 
-            bool exequalCondition;
-            if (DetectSectionsConflict(unified, s, out exequalCondition))
+            bool needAdd;
+            if (DetectSectionsConflict(unified, s, out needAdd))
                 return false;
 
-            if (exequalCondition)
+            if (needAdd)
             {
                 var toAdd = s.Clone();
                 toAdd.Key = Refactor.QueryNextSectionIndex(unified);

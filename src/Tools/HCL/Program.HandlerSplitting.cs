@@ -11,7 +11,7 @@ namespace Zalnovel.Tools.HCL
 {
     public partial class Program
     {
-        private static List<MetaTextLine> Extract1StSection(MetaTextLine handler)
+        private static List<MetaTextLine> CloneSectionsWithoutReceive(MetaTextLine handler)
         {
             var res = new List<MetaTextLine>();
 
@@ -71,9 +71,9 @@ namespace Zalnovel.Tools.HCL
 
         private static void RemoveReceive(MetaTextLine h, MetaTextLine handlers, MetaTextLine states, MetaTextLine state, MetaTextLine transition)
         {
-            var state14_ = states.AddChildren(NewState(), "");
-            var transitions14_ = state14_.AddChildren("Transitions", "1");
-            state14_.AddChildren("IsEndState", "False");
+            var pulseState = states.AddChildren(NewState(), "");
+            var pulseTransitions = pulseState.AddChildren("Transitions", "1");
+            pulseState.AddChildren("IsEndState", "False");
 
             var reactions = h.QueryNode("Verify");
 
@@ -90,18 +90,18 @@ namespace Zalnovel.Tools.HCL
                         var receive = r.QueryNode("Receive");
                         if (receive != null)
                         {
-                            var state19_ = states.AddChildren(NewState(), "");
-                            state19_.AddChildren("IsEndState", "False");
+                            var receiveState = states.AddChildren(NewState(), "");
+                            receiveState.AddChildren("IsEndState", "False");
 
                             var hn = MakeHandlerFromReceive(handlers, receive);
 
-                            transitions14_.AddChildren($"Kernel.Pulse{idx:D2}", state19_.Key);
-                            var transitions19_ = state19_.AddChildren("Transitions", "1");
+                            pulseTransitions.AddChildren($"Kernel.Pulse{idx:D2}", receiveState.Key);
+                            var receiveTransitions = receiveState.AddChildren("Transitions", "1");
 
                             var activators = FindHandlerActivators(handlers.QueryNode(hn));
                             foreach (var activator in activators)
                             {
-                                transitions19_.AddChildren(activator, transition.KeyValue).AddChildren("Handler", hn);
+                                receiveTransitions.AddChildren(activator, transition.KeyValue).AddChildren("Handler", hn);
                             }
                         }
                         else needFixup = true;
@@ -111,8 +111,8 @@ namespace Zalnovel.Tools.HCL
                     ++idx;
                 }
 
-                if (needFixup) transitions14_.AddChildren("Kernel.Shift", transition.KeyValue);
-                transition.KeyValue = state14_.Key;
+                if (needFixup) pulseTransitions.AddChildren("Kernel.Shift", transition.KeyValue);
+                transition.KeyValue = pulseState.Key;
 
                 transition.QueryNode("Handler").KeyValue = RemoveReceiveSectionsFromHandler(handlers, h);
             }
@@ -733,13 +733,13 @@ namespace Zalnovel.Tools.HCL
 
         private static void RemoveEventVariable(MetaTextLine handlers)
         {
-            foreach (var t in FInjections)
+            foreach (var injection in FInjections)
             {
-                var s = t.Item2.QueryNode("Store") ?? t.Item2.AddNode("Store");
-                var var = s.QueryNode(t.Item1) ?? s.AddChildren(t.Item1, $"?{MakeLocalVariableName("ev"+t.Item1)}");
-                var dst = var.KeyValue;
+                var s = injection.Scope.QueryNode("Store") ?? injection.Scope.AddNode("Store");
+                var entry = s.QueryNode(injection.FieldName) ?? s.AddChildren(injection.FieldName, $"?{MakeLocalVariableName("ev"+injection.FieldName)}");
+                var dst = entry.KeyValue;
 
-                t.Item3.Value = Refactor.Replace(t.Item3.Value, $"?event.{t.Item1}", dst);
+                injection.Target.Value = Refactor.Replace(injection.Target.Value, $"?event.{injection.FieldName}", dst);
                 
                 FixParents(handlers);
             }
@@ -827,18 +827,18 @@ namespace Zalnovel.Tools.HCL
         private static void OptimizeGlobalVariables(MetaTextLine l)
         {
             var val = l.Key;
-            var nw = UpdateVariable2(val);
+            var nw = UpdateWithSelect(val);
             if (nw != val) l.Key = nw;
             
             val = l.KeyValue;
-            nw = UpdateVariable2(val);
+            nw = UpdateWithSelect(val);
             if (nw != val) l.KeyValue = nw;
 
             if (l.Parent.Key == "Set")
             {
                 if (!l.Key.StartsWith("<"))
                 {
-                    nw = UpdateVariable2($"<{l.Key}>");
+                    nw = UpdateWithSelect($"<{l.Key}>");
                     if (nw != $"<{l.Key}>") l.Key = nw;
                 }
             }
@@ -863,7 +863,7 @@ namespace Zalnovel.Tools.HCL
             return s;
         }
         
-        private static string UpdateVariable2(string s)
+        private static string UpdateWithSelect(string s)
         {
             s = Update(s);
 

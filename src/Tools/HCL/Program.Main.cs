@@ -175,16 +175,16 @@ namespace Zalnovel.Tools.HCL
     public class InjectionType
     {
       // Конструктор
-      public InjectionType(string i1, MetaTextLine i2, MetaTextLine i3)
+      public InjectionType(string fieldName, MetaTextLine scope, MetaTextLine target)
       {
-        Item1 = i1;
-        Item2 = i2;
-        Item3 = i3;
+        FieldName = fieldName;
+        Scope = scope;
+        Target = target;
       }
 
-      public string Item1 { get; set; }
-      public MetaTextLine Item2 { get; set; }
-      public MetaTextLine Item3 { get; set; }
+      public string FieldName { get; set; }
+      public MetaTextLine Scope { get; set; }
+      public MetaTextLine Target { get; set; }
     }
 
     // Контейнер инъекций
@@ -192,8 +192,8 @@ namespace Zalnovel.Tools.HCL
 
     #endregion
 
-    // Число созданных DFS массивов
-    private static int FCode = 0;
+    // Код завершения, который возвращает Run
+    private static int FExitCode = 0;
 
     #region Variables
 
@@ -643,7 +643,7 @@ namespace Zalnovel.Tools.HCL
     }
   }
 
-  internal class SentSelfTargetTransform2 : StructureTransformationRule
+  internal class SentSelfRegisterTransform : StructureTransformationRule
   {
     public override MetaTextLine GetPattern()
     {

@@ -4,7 +4,7 @@
  * plain protocol otherwise. It copies the sources into Debug/obj, rewrites the copies there, then
  * launches the executable given as CorePath to pack obj into the output. The passes work on
  * MetaTextLine trees, mostly depth-first, expanding Call templates, Try/Except blocks, arrow
- * assignments and per-instance links. Static state ties them together: FCode sets the exit code,
+ * assignments and per-instance links. Static state ties them together: FExitCode sets the exit code,
  * FSections numbers generated steps and links, and FCounter with FVariables drives variable
  * renaming across calls.
  */
@@ -161,13 +161,13 @@ namespace Zalnovel.Tools.HCL
         }
 
         /// <summary>
-        /// Errors do not stop processing; they are printed and FCode is set to 1, which Run returns
+        /// Errors do not stop processing; they are printed and FExitCode is set to 1, which Run returns
         /// as the exit code after the packer has run.
         /// </summary>
         static void RegisterError(string p)
         {
             Console.WriteLine("[ERROR] " + p);
-            FCode = 1;
+            FExitCode = 1;
         }
 
         /// <summary>
@@ -1057,7 +1057,7 @@ namespace Zalnovel.Tools.HCL
 
         /// <summary>
         /// Registers the transform and optimizer rules in a fixed order, chooses a conversion path
-        /// from the files in the input folder, runs the external packer on obj and returns FCode,
+        /// from the files in the input folder, runs the external packer on obj and returns FExitCode,
         /// or -1 if anything throws.
         /// </summary>
         static int Run(CommandLineArguments args)
@@ -1068,7 +1068,7 @@ namespace Zalnovel.Tools.HCL
             FTransformator.AddRule(new AnswerShortTransform());
             FTransformator.AddRule(new SentToTargetTransform());
             FTransformator.AddRule(new SentSelfTargetTransform());
-            FTransformator.AddRule(new SentSelfTargetTransform2());
+            FTransformator.AddRule(new SentSelfRegisterTransform());
 
             FOptimizer.AddRule(new MinimizeVerificationsTransform());
             FOptimizer.AddRule(new MinimizeVerificationsTransformDual());
@@ -1108,17 +1108,17 @@ namespace Zalnovel.Tools.HCL
                     PrepareTemporaryFolder(debugPath, objPath);
 
                     bool native = args.Native == "-native";
-                    bool foreach_ = args.Native == "-hnext";
+                    bool generateHNext = args.Native == "-hnext";
 
-                    Convert(sourcePath, debugPath, objPath, native, foreach_);
+                    Convert(sourcePath, debugPath, objPath, native, generateHNext);
 
-                    if (FCode == 0)
+                    if (FExitCode == 0)
                         Console.WriteLine("Conversion completed.");
                     else
                         Console.WriteLine("[FATAL] Conversion failed.");
 
                     // The packer still runs after a failed conversion; the failure shows only in
-                    // the message and in the returned FCode.
+                    // the message and in the returned FExitCode.
                     process.StartInfo.CreateNoWindow = true;
                     process.StartInfo.Arguments = "-main Eldavel.Framework.UtxTransformer.Scheme -mode \"pack\" -inputdir \"" + objPath + "\" -output \"" + resultPath + "\"";
                 }
@@ -1142,7 +1142,7 @@ namespace Zalnovel.Tools.HCL
                         ConvertProtocol(sourcePath, debugPath, objPath);
                     }
 
-                    // This path prints the completion message whatever FCode holds.
+                    // This path prints the completion message whatever FExitCode holds.
                     Console.WriteLine("Conversion completed.");
 
                     process.StartInfo.CreateNoWindow = true;
@@ -1164,7 +1164,7 @@ namespace Zalnovel.Tools.HCL
 
                 // 0 when no error was registered and 1 otherwise; the packer's own exit code is
                 // not used.
-                return FCode;
+                return FExitCode;
             }
             catch (Exception ex1)
             {

@@ -732,21 +732,21 @@ namespace Zalnovel.Tools.HCL
     {
       if (h.Nodes.Count != 1 || h.Nodes[0].Key != "Verify") return;
       if (h.Nodes[0].Nodes.Count != 1) return;
-      var letselsesar = h.Nodes[0].Nodes[0];
-      if (letselsesar.KeyValue == "-" || letselsesar.Nodes.Count != 2) return;
+      var branch = h.Nodes[0].Nodes[0];
+      if (branch.KeyValue == "-" || branch.Nodes.Count != 2) return;
 
       MetaTextLine ifBlock = null;
 
-      for (var i = 0; i < letselsesar.Nodes.Count; i++)
+      for (var i = 0; i < branch.Nodes.Count; i++)
       {
-        if (letselsesar.Nodes[i].Key != "Send" && letselsesar.Nodes[i].Key != "Raise" &&
-            letselsesar.Nodes[i].Key != "Set" && letselsesar.Nodes[i].Key != "Continue")
+        if (branch.Nodes[i].Key != "Send" && branch.Nodes[i].Key != "Raise" &&
+            branch.Nodes[i].Key != "Set" && branch.Nodes[i].Key != "Continue")
         {
-          if (letselsesar.Nodes[i].Nodes.Count==0) ifBlock = letselsesar.Nodes[i];
+          if (branch.Nodes[i].Nodes.Count==0) ifBlock = branch.Nodes[i];
         }
       }
 
-      if (ifBlock != null) letselsesar.RemoveNode(ifBlock);
+      if (ifBlock != null) branch.RemoveNode(ifBlock);
     }
 
     private static void SimplifyVerifyHandler(MetaTextLine handler, MetaTextLine handlers, MetaTextLine machine)
@@ -1120,7 +1120,7 @@ namespace Zalnovel.Tools.HCL
     {
       // The new handler's value is "1" only when the original's value is "1", and "2" otherwise.
       var handlerCopy = handler.KeyValue != "1" ? handlers.AddChildren(QueryNewHandlerName(), "2") : handlers.AddChildren(QueryNewHandlerName(), "1");
-      handlerCopy.AddRange(Extract1StSection(handler));
+      handlerCopy.AddRange(CloneSectionsWithoutReceive(handler));
       return handlerCopy.Key;
     }
 
