@@ -63,7 +63,7 @@ namespace Zalnovel.Tools.HCL
         {
             var id = dfs;
             if (id.IsRegister())
-                id = $"{ConvertRegisterName(id)}";
+                id = ConvertRegisterName(id);
             if (FDfsIndex.TryGetValue(id, out var index))
                 return index;
             index = FDfsIndex.Count;

@@ -854,7 +854,7 @@ namespace Zalnovel.Tools.HCL
                         var used = false;
                         foreach (var reaction in line.Nodes)
                         {
-                            if (((object)reaction) == ((object)section)) continue;
+                            if (reaction == section) continue;
 
                             if (FindVariableInBlock(reaction, variable.Key))
                             {

@@ -841,8 +841,7 @@ namespace Zalnovel.Tools.HCL
             {
                 if (h.Key == "On")
                 {
-                    var kv = h.KeyValue.Trim();
-                    var trigger = kv;
+                    var trigger = h.KeyValue.Trim();
                     FCounter ++;
                     var receive = new MetaTextLine(0, FCounter+" : *");
                     var verify = receive.AddNode(trigger);
@@ -876,8 +875,7 @@ namespace Zalnovel.Tools.HCL
                 else if (h.Value.Trim().StartsWith("On "))
                 {
                     // Substring(2) drops "On", so "On Timer" gives the trigger "Timer".
-                    var kv = h.Value.Trim().Substring(2).Trim();
-                    var trigger = kv;
+                    var trigger = h.Value.Trim().Substring(2).Trim();
                     
                     FCounter ++;
                     var receive = new MetaTextLine(0, FCounter+" : *");

@@ -219,12 +219,10 @@ namespace Zalnovel.Tools.HCL
 
     private static int FMaxLocalVariableIndex = 9;
 
-    private static void UpdateSchemeHive(string root, MetaTextLine l)
+    private static void UpdateSchemeHive(string root, MetaTextLine schemaDoc)
     {
       // ReSharper disable once ComplexConditionExpression
       var instances = new List<MetaTextLine>();
-
-      var schemaDoc = l;
 
       var instDoc = schemaDoc.QueryNode("Instances");
       var linksDoc = schemaDoc.QueryNode("Links");
@@ -431,7 +429,7 @@ namespace Zalnovel.Tools.HCL
 
     private static int Fail(ExitCodes code)
     {
-      if (code == 0)
+      if (code == ExitCodes.Success)
         return 0;
       Console.WriteLine("[ERROR] Неизвестная ошибка");
       return 0x70000000;
@@ -558,7 +556,7 @@ namespace Zalnovel.Tools.HCL
           break;
       }
 
-      FVariables.Add("<Self>", "$Z");
+      FVariables.Add("<Self>", H.Registers.Self);
 
       MaxAvailable = FRegisterNames.Count;
       Assigned = 0;
@@ -618,8 +616,7 @@ namespace Zalnovel.Tools.HCL
   {
     public override MetaTextLine GetPattern()
     {
-      var result = new MetaTextLine(0, "Send : ?activator.TargetId");
-      return result;
+      return new MetaTextLine(0, "Send : ?activator.TargetId");
     }
 
     public override bool Fire(MetaTextLine root, StructuralMatchResult match)
@@ -647,8 +644,7 @@ namespace Zalnovel.Tools.HCL
   {
     public override MetaTextLine GetPattern()
     {
-      var result = new MetaTextLine(0, "Send : $Z");
-      return result;
+      return new MetaTextLine(0, "Send : " + H.Registers.Self);
     }
 
     public override bool Fire(MetaTextLine root, StructuralMatchResult match)
@@ -674,15 +670,14 @@ namespace Zalnovel.Tools.HCL
         var productVersionNode = machine?.QueryNode("ProductVersion");
         if (productVersionNode != null)
         {
-          var ww = MetaText.UnwindString(productVersionNode.KeyValue);
+          var productVersion = MetaText.UnwindString(productVersionNode.KeyValue);
 
-          var pos = ww.IndexOf(" ", StringComparison.Ordinal);
-          var pvt = ww.Substring(pos + 1).Trim();
-          PlatformName = pvt;
+          var pos = productVersion.IndexOf(" ", StringComparison.Ordinal);
+          PlatformName = productVersion.Substring(pos + 1).Trim();
 
-          Console.WriteLine(string.Format("Platform: {0}", ww));
+          Console.WriteLine(string.Format("Platform: {0}", productVersion));
 
-          if (ww.EndsWith("Win32") || ww.EndsWith("Win64"))
+          if (productVersion.EndsWith("Win32") || productVersion.EndsWith("Win64"))
             LoadWindowsDefaults();
           else
             LoadLinuxDefaults();
@@ -799,8 +794,7 @@ namespace Zalnovel.Tools.HCL
   {
     public override MetaTextLine GetPattern()
     {
-      var result = new MetaTextLine(0, "Send : <sm-*>");
-      return result;
+      return new MetaTextLine(0, "Send : <sm-*>");
     }
 
     public override bool Fire(MetaTextLine root, StructuralMatchResult match)

@@ -986,11 +986,10 @@ namespace Zalnovel.Tools.HCL
                             keyValues[m.Key] = m.KeyValue;
                         }
                         MetaTextLine template = n1.QueryNode("Template");
-                        MetaTextLine tt = template;
 
-                        Refactor.UpdateProcedureBody(tt, keyValues);
+                        Refactor.UpdateProcedureBody(template, keyValues);
 
-                        active = Instrument(root, ref active, tt, except);
+                        active = Instrument(root, ref active, template, except);
                     }
                     else
                     {
@@ -1168,7 +1167,7 @@ namespace Zalnovel.Tools.HCL
             }
             catch (Exception ex1)
             {
-                Console.WriteLine(ex1.ToString());
+                Console.WriteLine(ex1);
                 return -1;
             }
         }
