@@ -683,12 +683,12 @@ namespace Zalnovel.Tools.HCL
             {
                 if (known.IsLambda())
                 {
-                    var fhl = H.ParseFunctionCall(late);
-                    var fkw = H.ParseFunctionCall(known);
-                    if ((fhl.Function == "L") && (fkw.Function == "L"))
+                    var lateCall = H.ParseFunctionCall(late);
+                    var knownCall = H.ParseFunctionCall(known);
+                    if ((lateCall.Function == "L") && (knownCall.Function == "L"))
                     {
-                        foreach (var s in fhl.Arguments)
-                            if (fkw.Arguments.Contains(s))
+                        foreach (var s in lateCall.Arguments)
+                            if (knownCall.Arguments.Contains(s))
                                 return false;
                     }
                 }

@@ -1120,7 +1120,7 @@ namespace Zalnovel.Tools.HCL
         /// <summary>
         /// True only when Verify has at least two sections and exactly one of them has a Receive
         /// whose children are neither valued - nor hold Continue. A second Receive, or none at all,
-        /// gives false; the flag named deleted only records that a Receive was seen.
+        /// gives false; the flag receiveFound records that a Receive was seen.
         /// </summary>
         private static bool CanVerifyBeSplitted(MetaTextLine h)
         {
@@ -1131,17 +1131,17 @@ namespace Zalnovel.Tools.HCL
             if (verify.Nodes.Count < 2)
                 return false;
 
-            var deleted = false;
+            var receiveFound = false;
 
             foreach (var section in verify.Nodes)
                 {
                     var rcv = QueryReceiveFromReaction(section);
                     if (rcv != null)
                     {
-                        if (deleted)
+                        if (receiveFound)
                             return false;
 
-                        deleted = true;
+                        receiveFound = true;
 
                         foreach (var n in rcv.Nodes)
                         {
@@ -1154,7 +1154,7 @@ namespace Zalnovel.Tools.HCL
                     }
                 }
 
-            return deleted;
+            return receiveFound;
         }
 
         /// <summary>
@@ -1335,20 +1335,20 @@ namespace Zalnovel.Tools.HCL
         }
 
         /// <summary>
-        /// Drops the conditions in the burner's group that carry value gen, always keeping the
-        /// group's Default node; burner X.Default becomes the prefix X. for this test. Example:
-        /// with burner A.Default and gen 1, the list A.Default = 1, A.B = 1, A.C = 0, D = 1 keeps
+        /// Drops the conditions in the defaultActivator's group that carry value gen, always keeping the
+        /// group's Default node; defaultActivator X.Default becomes the prefix X. for this test. Example:
+        /// with defaultActivator A.Default and gen 1, the list A.Default = 1, A.B = 1, A.C = 0, D = 1 keeps
         /// A.Default = 1, A.C = 0 and D = 1.
         /// </summary>
-        private static List<MetaTextLine> ReduceCondition(IEnumerable<MetaTextLine> conditions, string burner, string gen)
+        private static List<MetaTextLine> ReduceCondition(IEnumerable<MetaTextLine> conditions, string defaultActivator, string gen)
         {
             var list = new List<MetaTextLine>();
 
-            burner = burner.Replace(".Default", ".");
+            defaultActivator = defaultActivator.Replace(".Default", ".");
 
             foreach (var cond in conditions)
             {
-                if (!(cond.Key.StartsWith(burner) && cond.KeyValue == gen) || cond.Key == (burner + "Default"))
+                if (!(cond.Key.StartsWith(defaultActivator) && cond.KeyValue == gen) || cond.Key == (defaultActivator + "Default"))
                    list.Add(cond);
             }
 

@@ -98,7 +98,7 @@ namespace Zalnovel.Tools.HCL
     /// </summary>
     /// <param name="declarativeArea">Declarative area which contains Set.</param>
     /// <param name="form">Form to check.</param>
-    /// <returns>True - conflict exists;false - no conflict.</returns>
+    /// <returns>True - no conflict; false - the form contains a key of Set.</returns>
     private static bool CheckForConflicts(MetaTextLine declarativeArea, string form)
     {
       foreach (MetaTextLine cache in declarativeArea.Nodes)

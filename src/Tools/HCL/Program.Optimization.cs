@@ -218,9 +218,9 @@ namespace Zalnovel.Tools.HCL
 
         private static bool CompareStates(MetaTextLine s1, MetaTextLine s2, MetaTextLine states)
         {
-            MetaTextLine eqN = s1.QueryNode("IsEndState");
-            MetaTextLine neqN = s2.QueryNode("IsEndState");
-            if (!(eqN != null && neqN != null) || eqN.KeyValue != neqN.KeyValue)
+            MetaTextLine isEndState1 = s1.QueryNode("IsEndState");
+            MetaTextLine isEndState2 = s2.QueryNode("IsEndState");
+            if (!(isEndState1 != null && isEndState2 != null) || isEndState1.KeyValue != isEndState2.KeyValue)
                 return false;
 
             MetaTextLine transitions1 = s1.QueryNode("Transitions");
@@ -230,14 +230,14 @@ namespace Zalnovel.Tools.HCL
             if (transitions1.KeyValue != transitions2.KeyValue)
                 return false;
 
-            string fromHandler = "";
+            string targetState = "";
             bool hasIntersections = false;
 
             foreach (MetaTextLine t1 in transitions1.Nodes)
             {
-                if (string.IsNullOrEmpty(fromHandler))
-                    fromHandler = t1.KeyValue;
-                else if (fromHandler != t1.KeyValue)
+                if (string.IsNullOrEmpty(targetState))
+                    targetState = t1.KeyValue;
+                else if (targetState != t1.KeyValue)
                     return false;
 
                 MetaTextLine t2 = transitions2.QueryNode(t1.Key);
@@ -261,13 +261,13 @@ namespace Zalnovel.Tools.HCL
             }
 
             // Пересечений нет
-            if (!hasIntersections || string.IsNullOrEmpty(fromHandler))
+            if (!hasIntersections || string.IsNullOrEmpty(targetState))
                 return false;
 
             // Не все обработчики одинаковые
             foreach (var pt2 in transitions2.Nodes)
             {
-                if (fromHandler != pt2.KeyValue)
+                if (targetState != pt2.KeyValue)
                     return false;
             }
 
@@ -336,9 +336,9 @@ namespace Zalnovel.Tools.HCL
             if (s1.Nodes.Count != s2.Nodes.Count)
                 return false;
 
-            MetaTextLine eqN = s1.QueryNode("IsEndState");
-            MetaTextLine neqN = s2.QueryNode("IsEndState");
-            if (!(eqN != null && neqN != null) || eqN.KeyValue != neqN.KeyValue)
+            MetaTextLine isEndState1 = s1.QueryNode("IsEndState");
+            MetaTextLine isEndState2 = s2.QueryNode("IsEndState");
+            if (!(isEndState1 != null && isEndState2 != null) || isEndState1.KeyValue != isEndState2.KeyValue)
                 return false;
 
             MetaTextLine transitions1 = s1.QueryNode("Transitions");

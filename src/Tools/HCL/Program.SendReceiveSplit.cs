@@ -781,10 +781,10 @@ namespace Zalnovel.Tools.HCL
           foreach (var tr in recvhandlers)
           {
             string recvh = tr.KeyValue;
-            string newguid = "@es" + FGeneratedHandlersCount;
+            string newStateName = "@es" + FGeneratedHandlersCount;
             FGeneratedHandlersCount++;
-            tr.KeyValue = newguid;
-            var newstate = states.AddNode(newguid);
+            tr.KeyValue = newStateName;
+            var newstate = states.AddNode(newStateName);
 
             newstate.AddChildren("IsEndState", "False");
             var newTransitionBlock = newstate.AddChildren("Transitions", "1");
@@ -960,10 +960,10 @@ namespace Zalnovel.Tools.HCL
           foreach (var tr in recvhandlers)
           {
             string recvh = tr.KeyValue;
-            string newguid = "@es" + FGeneratedHandlersCount;
+            string newStateName = "@es" + FGeneratedHandlersCount;
             FGeneratedHandlersCount++;
-            tr.KeyValue = newguid;
-            var newstate = states.AddNode(newguid);
+            tr.KeyValue = newStateName;
+            var newstate = states.AddNode(newStateName);
 
             newstate.AddChildren("IsEndState", "False");
             var newTransitionBlock = newstate.AddChildren("Transitions", "1");
@@ -1083,12 +1083,12 @@ namespace Zalnovel.Tools.HCL
                 {
                   node.KeyValue = GetFirstHandler(handlers, handler);
                   string recvh = tr.KeyValue;
-                  string newguid = "@es" + FGeneratedHandlersCount;
+                  string newStateName = "@es" + FGeneratedHandlersCount;
                   FGeneratedHandlersCount++;
                   // The transition's own key becomes the new state name, and the old key survives
                   // in recvh as the target of the reply transitions.
-                  tr.KeyValue = newguid;
-                  var newstate = states.AddNode(newguid);
+                  tr.KeyValue = newStateName;
+                  var newstate = states.AddNode(newStateName);
                   // Unlike the other split passes, no Kernel.Shift transition is added to the new
                   // state.
                   var newTransitionBlock = newstate.AddChildren("Transitions", "1");
