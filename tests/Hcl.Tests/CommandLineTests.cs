@@ -5,7 +5,7 @@ using Zalnovel.Tools.HCL;
 namespace Hcl.Tests
 {
   /// <summary>
-  /// J7: a bad command line gives the [ERROR] line, the usage and exit code 0x70000001 (1 on Linux).
+  /// A bad command line gives the [ERROR] line, the usage and exit code 0x70000001 (1 on Linux).
   /// </summary>
   public class CommandLineTests
   {

@@ -6,12 +6,12 @@ using Zalnovel.Ai;
 namespace Hcl.Tests
 {
   /// <summary>
-  /// One test a job (../shared/GAPS.md J1-J9), each running hcl on a copy of examples/Demo.
+  /// One test a job of the README, each running hcl on a copy of examples/Demo.
   /// </summary>
   public class JobTests
   {
     [Fact]
-    public void J1CompilesHandlersModule()
+    public void CompilesHandlersModule()
     {
       var run = HclRun.OnExample("machines/Door");
 
@@ -33,7 +33,7 @@ namespace Hcl.Tests
     }
 
     [Fact]
-    public void J2NativeKeepsGlobalsOutOfRegisters()
+    public void NativeKeepsGlobalsOutOfRegisters()
     {
       var run = HclRun.OnExample("machines/Door", "-native");
 
@@ -43,7 +43,7 @@ namespace Hcl.Tests
     }
 
     [Fact]
-    public void J3GeneratesHNextCode()
+    public void GeneratesHNextCode()
     {
       var run = HclRun.OnExample("machines/Door", "-hnext");
 
@@ -62,7 +62,7 @@ namespace Hcl.Tests
     }
 
     [Fact]
-    public void J4BuildsLibraryFromHNextSources()
+    public void BuildsLibraryFromHNextSources()
     {
       var run = HclRun.OnExample("libraries/MathLib", "-hnext");
 
@@ -77,7 +77,7 @@ namespace Hcl.Tests
     }
 
     [Fact]
-    public void J5ExpandsSchemeTemplatesAndLinks()
+    public void ExpandsSchemeTemplatesAndLinks()
     {
       var run = HclRun.OnExample("schemes/Plant");
 
@@ -91,7 +91,7 @@ namespace Hcl.Tests
     }
 
     [Fact]
-    public void J6CopiesPlainProtocol()
+    public void CopiesPlainProtocol()
     {
       var run = HclRun.OnExample("protocols/Modbus");
 
@@ -102,7 +102,7 @@ namespace Hcl.Tests
     }
 
     [Fact]
-    public void J8ReportsInputErrors()
+    public void ReportsInputErrors()
     {
       var run = HclRun.OnExample("machines/Faulty");
 
@@ -116,7 +116,7 @@ namespace Hcl.Tests
     }
 
     [Fact]
-    public void J9KeepsCollocationsAboveFactor()
+    public void KeepsCollocationsAboveFactor()
     {
       var phrases = new PhraseConstructor();
       phrases.AddText("red car, red car: blue car");

@@ -3,7 +3,7 @@ using Xunit;
 namespace Hcl.Tests
 {
   /// <summary>
-  /// The plain slips (../shared/slips, copied to Slips/sNN): hcl runs on each case's input folder
+  /// The mended slips (Slips/sNN): hcl runs on each case's input folder
   /// as a user starts it, and the file it wrote (or its output, for "") must show the mended result.
   /// </summary>
   public class SlipTests
