@@ -1335,10 +1335,10 @@ namespace Zalnovel.Tools.HCL
         }
 
         /// <summary>
-        /// Drops the conditions in the defaultActivator's group that carry value gen, always keeping the
-        /// group's Default node; defaultActivator X.Default becomes the prefix X. for this test. Example:
-        /// with defaultActivator A.Default and gen 1, the list A.Default = 1, A.B = 1, A.C = 0, D = 1 keeps
-        /// A.Default = 1, A.C = 0 and D = 1.
+        /// Drops the conditions in the defaultActivator's group that carry value gen, always
+        /// keeping the group's Default node; defaultActivator X.Default becomes the prefix X. for
+        /// this test. Example: with defaultActivator A.Default and gen 1, the list A.Default = 1,
+        /// A.B = 1, A.C = 0, D = 1 keeps A.Default = 1, A.C = 0 and D = 1.
         /// </summary>
         private static List<MetaTextLine> ReduceCondition(IEnumerable<MetaTextLine> conditions, string defaultActivator, string gen)
         {
